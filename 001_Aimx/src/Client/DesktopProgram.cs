@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
+using SyleVio.Updates;
 
 namespace Aimx.Client;
 
@@ -14,8 +15,8 @@ internal static class DesktopProgram {
     [STAThread]
     private static void Main(string[] args) {
         // This is set before any window is created so that the taskbar groups the windows under
-        // this ID.
-        SetCurrentProcessExplicitAppUserModelID("SyleVio.AIMX");
+        // this ID. Only Windows has the call.
+        if (OperatingSystem.IsWindows()) SetCurrentProcessExplicitAppUserModelID("SyleVio.AIMX");
         ApplicationConfiguration.Initialize();
         if (args is [ "--self-test" ]) { SelfTest.RunAsync().GetAwaiter().GetResult(); return; }
         if (args is [ "--self-test-languages", { } outputDirectory ]) {
@@ -55,7 +56,10 @@ internal static class DesktopProgram {
         if (args is [ "--self-test-ai" ]) { BundledModel.SelfTestAsync().GetAwaiter().GetResult(); return; }
         using var iconStream = typeof(DesktopProgram).Assembly.GetManifestResourceStream("AIMX.ico");
         using var icon = new Icon(iconStream!);
-        using var window = new BotWindow(null) { Icon = icon };
-        System.Windows.Forms.Application.Run(window);
+        using var botWindow = new BotWindow(null) { Icon = icon };
+        // The update check starts once the window is first shown rather than delaying its
+        // appearance.
+        botWindow.Shown += async (_, _) => await StartupUpdate.NotifyWindowAsync(botWindow, "aimx", 7, "AIMX", "aimx-bot.html");
+        System.Windows.Forms.Application.Run(botWindow);
     }
 }

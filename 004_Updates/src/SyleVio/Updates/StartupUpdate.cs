@@ -8,7 +8,9 @@ namespace SyleVio.Updates;
 
 internal static class StartupUpdate
 {
-    private static readonly Uri Site = new("https://www.sylevio.example/");
+    // SYLEVIO_SITE points the update manifest, language packs and offline AI downloads at another
+    // copy of the site, such as the stand-in in stubs/.
+    internal static readonly Uri Site = new(Environment.GetEnvironmentVariable("SYLEVIO_SITE") ?? "https://www.sylevio.example/");
     /// <summary>
     /// Redirects are not followed. A body over 16 KiB makes the request throw, and FindAsync then
     /// returns null.
@@ -76,4 +78,18 @@ internal static class StartupUpdate
                         "Update available", 0x0004u | 0x0020u | 0x00000100u) == 6)
             OpenDownload(page);
     }
+#if NETFRAMEWORK
+
+    /// <summary>
+    /// Resumes on the window's thread, asks in a dialog with No as the default and opens the
+    /// download page on Yes.
+    /// </summary>
+    internal static async Task NotifyWindowAsync(System.Windows.Forms.IWin32Window owner, string application, int installedBuild, string name, string page)
+    {
+        var offered = await FindAsync(application, installedBuild);
+        if (offered is not null && System.Windows.Forms.MessageBox.Show(owner, $"{name} {offered} is available. Open the download page?", "Update available",
+                System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question, System.Windows.Forms.MessageBoxDefaultButton.Button2) == System.Windows.Forms.DialogResult.Yes)
+            OpenDownload(page);
+    }
+#endif
 }
