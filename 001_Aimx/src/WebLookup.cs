@@ -176,6 +176,7 @@ internal static class RoomFiles
             AiModel = Text("AI model", settings.AiModel, ref state),
             GoogleSearchEngine = Text("Google search engine", settings.GoogleSearchEngine, ref state),
             ShareChecks = Flag("Check shared filenames", settings.ShareChecks, ref state),
+            PeerCache = Text("Peer Cache", settings.PeerCache, ref state),
             BlockedPatterns = File.Exists(Path.Combine(state.folder, "Blocked Files.txt")) ? Lines("Blocked Files.txt", ref state) : settings.BlockedPatterns,
             Greetings = File.Exists(Path.Combine(state.folder, "Greetings.txt")) ? Lines("Greetings.txt", ref state) : settings.Greetings,
             Triggers = File.Exists(Path.Combine(state.folder, "Triggers.txt")) ? Values("Triggers.txt", ref state) : settings.Triggers
@@ -239,7 +240,7 @@ internal sealed class ShareAudit
         // late replies are ignored.
         lock (gate) return visits.TryGetValue(user, out var current) && id == current;
     }
-    private async Task BrowseQueueAsync(WinMX.Core.WpnSession network, string[] patterns, Action<string> report, CancellationToken token)
+    internal async Task BrowseQueueAsync(WinMX.Core.WpnSession network, string[] patterns, Action<string> report, CancellationToken token)
     {
         await foreach (var entry in queue.Reader.ReadAllAsync(token))
         {

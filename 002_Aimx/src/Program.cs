@@ -9,7 +9,7 @@ internal sealed record Turn(string Role, string Content);
 internal static partial class Program
 {
     internal const string GuideLinks = "Community guides: https://guides.example/ WinMX4u guides: https://guides.example/winmx4u-client.html WinMX World tutorials: https://www.winmxworld.com/tutorials/";
-    internal const string CreatorReply = "Dex is my dad. My birth certificate says Build succeeded. There were 47 warnings, but he compiled me anyway.";
+    internal const string CreatorReply = "Corvin built me. I call him Dad. I put 'Joseph Einstein' in the credits, but he says that's a theory, not a fact.";
     public static async Task<int> Main(string[] args)
     {
         using var stop=new CancellationTokenSource();
@@ -26,7 +26,7 @@ internal static partial class Program
         catch(OperationCanceledException) when(stop.IsCancellationRequested){return 0;}
         catch(Exception ex){await Console.Error.WriteLineAsync(ex.Message);return 1;}
     }
-    internal static async Task RunAsync(Settings settings,Action<string> status,CancellationToken token,HttpMessageHandler? modelHandler=null,string? manualRoomPassword=null,Func<Settings>? refreshedSettings=null)
+    internal static async Task RunAsync(Settings settings,Action<string> status,CancellationToken token,HttpMessageHandler? modelHandler=null,string? password=null,Func<Settings>? useCurrentSettings=null,Func<string,IReadOnlyList<Turn>,Guide?,CancellationToken,Task<string>>? answerWithAi=null,Func<string,string>? interfaceText=null)
     {
         var endpoint=RoomAddress.Endpoint(settings.Room);
         if(string.IsNullOrWhiteSpace(settings.Name)||!Regex.IsMatch(settings.Name,"^[A-Za-z0-9 -]{1,24}$"))throw new InvalidDataException("Name must be 1 to 24 letters, numbers, spaces or hyphens.");
@@ -34,7 +34,7 @@ internal static partial class Program
         string? key=null;
         // A key is required as soon as either a login name or a login command is configured.
         if(!string.IsNullOrWhiteSpace(settings.BotLogin) || !string.IsNullOrWhiteSpace(settings.LoginCommand)){key=Environment.GetEnvironmentVariable(settings.LoginKeyEnvironment);if(string.IsNullOrWhiteSpace(key))throw new InvalidDataException("Set "+settings.LoginKeyEnvironment+" for the configured bot account.");}
-        var roomPassword=manualRoomPassword;
+        var roomPassword=password;
         // A password passed in directly skips the environment lookup.
         if(roomPassword==null && !string.IsNullOrWhiteSpace(settings.RoomPasswordEnvironment)){roomPassword=Environment.GetEnvironmentVariable(settings.RoomPasswordEnvironment);if(string.IsNullOrWhiteSpace(roomPassword))throw new InvalidDataException("Set "+settings.RoomPasswordEnvironment+" for the room password.");}
         var login=key==null?null:(settings.LoginCommand??"/login {login} {key}").Replace("{login}",settings.BotLogin??"",StringComparison.Ordinal).Replace("{key}",key,StringComparison.Ordinal);
@@ -55,7 +55,7 @@ internal static partial class Program
         var roomName=DisplayRoomName(settings.Room);var topic="";
         var history=new Dictionary<string,(DateTimeOffset Seen,List<Turn> Turns)>(StringComparer.OrdinalIgnoreCase);
         var room=session.RunAsync(endpoint,settings.Room,botName,Deliver,ct,onStatus:message=>status(message=="Joined room" ? "Room acknowledged the connection. Waiting for admission." : message));
-        var worker=ProcessMessagesAsync(messages,session,settings,refreshedSettings,status,Say,login,key,roomPassword,botName,botCommand,roomName,topic,chat,history,model,web,ct);
+        var worker=ProcessMessagesAsync(messages,session,settings,useCurrentSettings,status,Say,login,key,roomPassword,botName,botCommand,roomName,topic,chat,history,model,web,ct,answerWithAi,interfaceText??(text=>text));
     // The first task to finish decides the outcome, and its fault is rethrown. Cancelling the
     // linked source then stops the other task, and only cancellation raised by that shutdown is
     // swallowed while both are awaited.
@@ -81,7 +81,7 @@ internal static partial class Program
     /// Only the whole question matches, after trailing ?, . and ! are removed.
     /// </summary>
     internal static bool IsIdentityQuestion(string question)=>Regex.IsMatch(question.Trim().TrimEnd('?','.','!'),@"^(?:who are you|what are you|what kind of bot are you|what do you do)$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
-    internal static bool IsCreatorQuestion(string question)=>Regex.IsMatch(question.Trim().TrimEnd('?','.','!'),@"^(?:who (?:is|was) (?:your (?:creator|programmer|developer|dad|father)|(?:this|that))|who (?:created|programmed|made|built|developed|wrote) you|who are you (?:made|programmed|built) by)$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
+    internal static bool IsCreatorQuestion(string question)=>Regex.IsMatch(question.Trim().TrimEnd('?','.','!'),@"^(?:who (?:is|was) (?:your (?:creator|programmer|developer|dad|father)|(?:this|that))|who (?:created|programmed|made|built|developed|wrote) (?:you|the code)|who are you (?:made|programmed|built) by)$",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
     /// <summary>
     /// Strips a trailing underscore plus 12 hex digits, so "Chat_0123456789ab" shows as "Chat".
     /// </summary>
