@@ -21,6 +21,7 @@ public sealed partial class HostedRoom : IDisposable
     [
         "/me", "/msg", "/topic", "/motd", "/op", "/deop", "/opmsg", "/kick", "/ban",
         "/unban", "/listbans", "/block", "/unblock", "/listblocks", "/setpassword", "/rempassword",
+        "/setmotd", "/setlimit", "/redirectuser", "/clearbans",
         "/limit", "/redirect", "/visible", "/setlogin", "/save", "/load", "/reload", "/uptime", "/channelname"
     ];
     public const int MaximumParticipants = 600;
@@ -44,7 +45,7 @@ public sealed partial class HostedRoom : IDisposable
     private RoomAccess redirectAccess;
     private readonly Func<HostedRoom, bool, string?>? setVisibility;
     private string topic = "#c64#SyleVio Test Room", welcome = "#c221#This is a test motto.";
-    private readonly string name, owner;
+    private readonly string name;
     private readonly string? banFile, userBlockFile, chatLogDirectory;
     private RoomChatLog? chatLog;
     private readonly HashSet<string> blockedUsers = new(StringComparer.OrdinalIgnoreCase);
@@ -53,7 +54,7 @@ public sealed partial class HostedRoom : IDisposable
     private int connectionsPerIp;
     private byte[]? passwordHash;
     private string? entryPassword;
-    private readonly byte[] adminHash;
+    private readonly byte[]? adminHash;
     private HashSet<string> disabledCommands;
     private Regex? blockedWords;
     private Dictionary<string, (byte[] Hash, RoomAccess Access, bool Bot)> accounts;
@@ -92,8 +93,8 @@ public sealed partial class HostedRoom : IDisposable
     /// <summary>A room assigned to RMXS's single shared WPN port by its lifecycle manager.</summary>
     internal static HostedRoom OnSharedPort(
         string name, string owner, ushort port, string? banFile = null,
-        Action<string>? diagnostic = null, int participantLimit = 24, bool allowRemote = false)
-        => new(name, owner, port, banFile, diagnostic, participantLimit, null, allowRemote);
+        Action<string>? diagnostic = null, int participantLimit = 24, bool allowRemote = false, string? serverVersion = null)
+        => new(name, owner, port, banFile, diagnostic, participantLimit, null, allowRemote, serverVersion: serverVersion);
 
     private HostedRoom(
         string name, string owner, ushort port, string? banFile,
@@ -106,7 +107,7 @@ public sealed partial class HostedRoom : IDisposable
         IReadOnlyList<string>? disabledCommands = null,
         IReadOnlyList<string>? blockedWords = null, string? userBlockFile = null,
         string? chatLogDirectory = null, bool logChat = false, int connectionsPerIp = 5,
-        BotCompatibility botCompatibility = BotCompatibility.Native)
+        BotCompatibility botCompatibility = BotCompatibility.Native, string? serverVersion = null)
     {
         if (string.IsNullOrWhiteSpace(name) || name.Length > 80 || name.Any(character => character < 32 || character > 126))
             throw new ArgumentException("Enter a room name of 1–80 printable ASCII characters.", nameof(name));
@@ -117,6 +118,7 @@ public sealed partial class HostedRoom : IDisposable
         this.botCompatibility = botCompatibility;
         this.name = name;
         this.owner = owner;
+        this.serverVersion = serverVersion;
         this.visibilityAccess = visibilityAccess;
         this.redirectAccess = redirectAccess;
         this.setVisibility = setVisibility;
@@ -156,18 +158,17 @@ public sealed partial class HostedRoom : IDisposable
             }
         }
         roomToken = lifetime.Token;
-        this.listener = listener;
         this.allowRemote = allowRemote;
-        if (listener is null)
-        {
-            // The manager owns the advertised port and routes only a newly completed connection here.
-            Port = port;
-            return;
-        }
-        listener.Start();
-        // Read back after Start so a requested port of zero reports the port actually bound.
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        _ = Task.Run(() => AcceptAsync(listener, roomToken));
+        // A shared-port room still starts a private loopback listener on a free port.
+        // LocalJoinAddress is built from that listener's port.
+        this.listener = listener ?? new TcpListener(IPAddress.Loopback, 0);
+        this.listener.Start();
+        var ep = (IPEndPoint)this.listener.LocalEndpoint;
+        // Shared rooms report the shared port. Otherwise the bound port is reported, which
+        // resolves a requested 0 to the actual port.
+        Port = listener is null ? port : ep.Port;
+        LocalJoinAddress = RoomAddress.ForEndpoint(name, new IPEndPoint(IPAddress.Loopback, ep.Port));
+        _ = Task.Run(() => AcceptAsync(this.listener, roomToken));
     }
 
     public int Port { get; }
@@ -298,7 +299,12 @@ public sealed partial class HostedRoom : IDisposable
             }
             else
             {
-                await BroadcastAsync(201, Text(guest.Name, ChatColours.ToWire(message)), token);
+                // Recognised plugin lines go out as room text (210) instead of chat (201), and they still
+                // count as chat messages.
+                if (MusicPluginLine(guest.Name, message) is { } status)
+                    await BroadcastAsync(210, Text(ChatColours.ToWire(status)), token);
+                else
+                    await BroadcastAsync(201, Text(guest.Name, ChatColours.ToWire(message)), token);
                 RecordChat(guest.Name, message, false);
                 Interlocked.Increment(ref chatMessages);
             }
@@ -380,6 +386,18 @@ public sealed partial class HostedRoom : IDisposable
                 // access, eight per line.
                 foreach (var chunk in new[] { "/commands", "/help", "/login", "/logout" }.Concat(OptionalCommands.Where(item => !disabledCommands.Contains(item) && guest.Access >= RequiredAccess(item))).Chunk(8)) await SendWithDeadlineAsync(guest, 210, Text(string.Join(", ", chunk)), token);
                 break;
+            // Without an argument anyone may read the welcome message or the capacity.
+            case "/motd" when argument.Length == 0:
+                if (welcome.Length == 0)
+                    await Reply("No welcome message is set.");
+                else
+                    foreach (var line in WelcomeLines(welcome))
+                        await Reply(line);
+                break;
+            case "/limit" when argument.Length == 0:
+                await Reply($"Room capacity: {ParticipantLimit}.");
+                break;
+            case "/setmotd" or "/setlimit" or "/redirectuser" or "/clearbans":
             case "/reload" or "/save" or "/load" or "/op" or "/deop" or "/opmsg" or "/kick" or "/ban" or "/unban" or "/listbans" or "/block" or "/unblock" or "/listblocks" or "/setpassword" or "/rempassword" or "/motd" or "/topic" or "/limit" or "/redirect" or "/setlogin" or "/visible":
                 if (guest.Access < RequiredAccess(command))
                 {
@@ -389,15 +407,7 @@ public sealed partial class HostedRoom : IDisposable
                 switch (command)
                 {
                     case "/save" or "/load" or "/reload":
-                        // The Configure callback receives this room and can change topic and
-                        // logging. Snapshot both first so changes can be announced afterwards.
-                        string before = topic;
-                        bool beforeChatLog = logChat;
-                        await SendWithDeadlineAsync(guest, 210, Text(Configure?.Invoke(this, command) ?? "Configuration commands are unavailable."), token);
-                        if (topic != before)
-                            await BroadcastAsync(300, Text(ChatColours.ToWire(topic)), token);
-                        if (logChat != beforeChatLog)
-                            await BroadcastAsync(210, Text(logChat ? "Public chat and action logging enabled." : "Public chat logging disabled."), token);
+                        await ConfigureAsync(guest, command, token);
                         break;
                     case "/setlogin":
                         int split = argument.IndexOf(' ');
@@ -415,10 +425,10 @@ public sealed partial class HostedRoom : IDisposable
                         }
                         else await SendWithDeadlineAsync(guest, 210, Text("Use an appropriately long printable password without spaces."), token);
                         break;
-                    case "/limit":
+                    case "/limit" or "/setlimit":
                         // A bad or out-of-range value leaves capacity unchanged. The reply reports
                         // the current value either way.
-                        if (int.TryParse(argument, out int newLimit) && newLimit is >= 1 and <= HostedRoom.MaximumParticipants) ParticipantLimit = (uint)newLimit;
+                        if (int.TryParse(argument, out int newLimit) && newLimit is >= 1 and <= HostedRoom.MaximumParticipants) { ParticipantLimit = (uint)newLimit; ProfileChanged?.Invoke(); }
                         await SendWithDeadlineAsync(guest, 210, Text($"Room capacity: {ParticipantLimit}. Use /limit 1–{HostedRoom.MaximumParticipants}."), token);
                         break;
                     case "/visible" when argument.Equals("on", StringComparison.OrdinalIgnoreCase) || argument.Equals("off", StringComparison.OrdinalIgnoreCase):
@@ -441,6 +451,51 @@ public sealed partial class HostedRoom : IDisposable
                         }
                         await SendWithDeadlineAsync(guest, 210, Text("Redirect sent to guests."), token);
                         break;
+                    case "/redirectuser":
+                    {
+                        // Quoted form: the name ends at the first '" ' after the opening
+                        // quote. Example: "Bob 1" X gives end 6, target 8, name Bob 1.
+                        // Unquoted form: the name ends at the first space. An end of -1 or
+                        // 0 is rejected.
+                        var end = argument.StartsWith('"') ? argument.IndexOf("\" ", 1, StringComparison.Ordinal)
+                            : argument.IndexOf(' ');
+                        var target = end + (argument.StartsWith('"') ? 2 : 1);
+                        if (end <= 0 || target >= argument.Length) { await Reply("Use /redirectuser \"username\" followed by the full WinMX room address."); break; }
+                        var username = argument[..end].TrimStart('"');
+                        var address = argument[target..].Trim();
+                        Guest[] matches = [.. joined.Where(peer =>
+                            ChatColours.PlainText(peer.Name).Equals(username, StringComparison.OrdinalIgnoreCase))];
+                        // An exact plain-name match is tried first, then the screen name.
+                        // Ambiguous or admin targets are refused.
+                        if (matches.Length == 0)
+                            matches = [.. joined.Where(peer =>
+                                ChatUsername.ScreenName(ChatColours.PlainText(peer.Name))
+                                    .Equals(username, StringComparison.OrdinalIgnoreCase))];
+                        if (matches.Length > 1) { await Reply("More than one user has that name. Use the username with its numeric ID."); break; }
+                        if (matches.Length == 0 || matches[0].IsAdmin) { await Reply("No eligible guest matches that username."); break; }
+                        try
+                        {
+                            // The address is limited to 93 characters from space to '~' or
+                            // U+00A0–U+00FF. RoomAddress.Endpoint is called only to validate
+                            // it. Its result is discarded, and a FormatException reports a bad
+                            // address.
+                            if (address.Length > 93 || address.Any(c => c is < ' ' or (> '~' and < '\u00a0') or > '\u00ff'))
+                                throw new FormatException();
+                            RoomAddress.Endpoint(address);
+                        }
+                        catch (FormatException)
+                        {
+                            await Reply("Enter the full destination room address, including its 12-character suffix.");
+                            break;
+                        }
+                        await SendWithDeadlineAsync(matches[0], 400, Text(address), token);
+                        await Reply($"Redirect sent to {matches[0].Name}.");
+                        break;
+                    }
+                    case "/clearbans":
+                        await Reply(StoreBans([])
+                            ? "Room bans cleared." : "Could not clear the room bans.");
+                        break;
                     case "/opmsg":
                         if (argument.Length == 0) await SendWithDeadlineAsync(guest, 210, Text("Use /opmsg text."), token);
                         else foreach (var peer in joined.Where(peer => peer.IsAdmin)) await SendWithDeadlineAsync(peer, 210, Text($"[Operators · {guest.Name}] {ChatColours.ToWire(argument)}"), token);
@@ -449,9 +504,18 @@ public sealed partial class HostedRoom : IDisposable
                         // The topic is stored as typed, with colour codes, and converted only for
                         // the wire. An empty argument clears it.
                         await BroadcastAsync(300, Text(ChatColours.ToWire(topic = argument)), token);
+                        ProfileChanged?.Invoke();
                         break;
-                    case "/motd":
-                        await BroadcastAsync(210, Text(ChatColours.ToWire(welcome = argument)), token);
+                    case "/setmotd" or "/motd":
+                        welcome = argument;
+                        ProfileChanged?.Invoke();
+                        // An empty welcome still broadcasts one empty line, because
+                        // WelcomeLines yields none for it.
+                        if (argument.Length == 0)
+                            await BroadcastAsync(210, Text(""), token);
+                        else
+                            foreach (var line in WelcomeLines(argument))
+                                await BroadcastAsync(210, Text(line), token);
                         break;
                     // Only the Operator flag changes, and it has no effect on accounts already at
                     // Admin or above. Those are excluded along with anyone not below the caller.
@@ -539,11 +603,13 @@ public sealed partial class HostedRoom : IDisposable
                     case "/setpassword" when argument.Length > 0:
                         entryPassword = argument;
                         passwordHash = HostedRoom.HashPassword(argument);
+                        ProfileChanged?.Invoke();
                         await SendWithDeadlineAsync(guest, 210, Text("Room password set."), token);
                         break;
                     case "/rempassword":
                         entryPassword = null;
                         passwordHash = null;
+                        ProfileChanged?.Invoke();
                         await SendWithDeadlineAsync(guest, 210, Text("Room password removed."), token);
                         break;
                     // Every other command routed here has its own case, so only /setpassword with
@@ -557,7 +623,27 @@ public sealed partial class HostedRoom : IDisposable
                 await SendWithDeadlineAsync(guest, 210, Text(ChatColours.ToWire("#c58#Command unavailable. Type /help for room commands.")), token);
                 break;
         }
+
+        // Replies go only to the guest who issued the command.
+        Task Reply(string text)
+            => SendWithDeadlineAsync(guest, 210, Text(text), token);
     }
+    /// <summary>Runs the Configure callback, replies to the guest if any, and returns the result.</summary>
+    private async Task<string> ConfigureAsync(Guest? guest, string command, CancellationToken token)
+    {
+        // The Configure callback receives this room and can change topic and
+        // logging. Snapshot both first so changes can be announced afterwards.
+        string before = topic;
+        bool beforeChatLog = logChat;
+        string result = Configure?.Invoke(this, command) ?? "Configuration commands are unavailable.";
+        if (guest is not null) await SendWithDeadlineAsync(guest, 210, Text(result), token);
+        if (topic != before)
+            await BroadcastAsync(300, Text(ChatColours.ToWire(topic)), token);
+        if (logChat != beforeChatLog)
+            await BroadcastAsync(210, Text(logChat ? "Public chat and action logging enabled." : "Public chat logging disabled."), token);
+        return result;
+    }
+
     /// <summary>
     /// Unlisted commands need Admin. ApplyLiveSettings keeps /visible and /redirect at Admin or
     /// above.
@@ -570,6 +656,8 @@ public sealed partial class HostedRoom : IDisposable
             "/reload" or "/save" or "/load" => RoomAccess.Host,
             "/visible" => visibilityAccess,
             "/redirect" => redirectAccess,
+            "/redirectuser" => redirectAccess,
+            "/setlimit" => RoomAccess.Cohost,
             "/setpassword" or "/rempassword" or "/op" or "/deop" or "/limit" => RoomAccess.Cohost,
             _ => RoomAccess.Admin
         };
@@ -707,27 +795,6 @@ public sealed partial class HostedRoom : IDisposable
         }
         blockedUsers.Clear();
         blockedUsers.UnionWith(next);
-        return true;
-    }
-
-    /// <summary>
-    /// With no ban file the change is kept in memory only and still reports success. Otherwise
-    /// memory changes only after the file is replaced.
-    /// </summary>
-    private bool UpdateBan(IPAddress address, bool add)
-    {
-        var next = new HashSet<IPAddress>(bans);
-        if (add) next.Add(address); else next.Remove(address);
-        if (banFile is not null)
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(banFile))!);
-                File.WriteAllLines(banFile + ".tmp", next.Select(ip => ip.ToString()));
-                File.Move(banFile + ".tmp", banFile, true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Diagnostic?.Invoke("Room ban storage failed."); return false; }
-        bans.Clear();
-        bans.UnionWith(next);
         return true;
     }
 
@@ -991,6 +1058,7 @@ public sealed partial class HostedRoom : IDisposable
         if (Interlocked.Exchange(ref stopped, 1) != 0) return;
         lifetime.Cancel();
         listener?.Stop();
+        lanListing?.Dispose();
         lock (chatLogGate) chatLog?.Dispose();
         lifetime.Dispose();
     }

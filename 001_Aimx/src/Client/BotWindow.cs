@@ -266,7 +266,7 @@ internal sealed class BotWindow : Form {
 	}
 
 	private async Task DemoAsync(Settings settings, CancellationToken token) {
-		using HostedRoom room = new("AIMX Private Demo", enablePersistentMessages: false);
+		using HostedRoom room = new("AIMX Private Demo", "", false);
 		using CancellationTokenSource lifetime = CancellationTokenSource.CreateLinkedTokenSource(token);
 		// The whole demo, from join through greeting and answer, must finish within 12 seconds or
 		// it is cancelled.
