@@ -40,7 +40,7 @@ internal static class WpnDownload
             !ReadString(ref payload, out var path) ||
             !path.Equals(file.Text, StringComparison.Ordinal) ||
             payload.Length != 6) return null;
-        var address = new IPAddress(payload[..4]);
+        var address = new IPAddress(payload[..4].ToArray());
         ushort port = BinaryPrimitives.ReadUInt16LittleEndian(payload[4..]);
         // Port 0 marks a peer that cannot accept connections; it is returned only when a reverse
         // transfer is allowed.
@@ -58,8 +58,8 @@ internal static class WpnDownload
     /// skips the size check.
     /// </summary>
     internal static bool MatchesReverse(
-        WpnLookup file, IPAddress expected, IPAddress remote, string name,
-        string path, uint? size) =>
+        WpnLookup file, IPAddress expected, IPAddress remote, string? name,
+        string? path, uint? size) =>
         (expected.Equals(IPAddress.Any) || expected.Equals(remote)) &&
         file.Recipient.Name.Equals(name, StringComparison.OrdinalIgnoreCase) &&
         file.Text.Equals(path, StringComparison.OrdinalIgnoreCase) &&
@@ -124,7 +124,7 @@ internal static class WpnDownload
         {
             using var client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
             await client.ConnectAsync(endpoint, timeout.Token);
-            await using var stream = client.GetStream();
+            using var stream = client.GetStream();
             // Bytes already saved switch the request to mode M, which fetches ranges from the
             // current length.
             bool resume = output.Position > 0;
@@ -137,7 +137,7 @@ internal static class WpnDownload
 
     internal static Task ReceiveReverseAsync(
         Stream stream, WpnLookup file, string destination,
-        CancellationToken token, IProgress<uint> progress, TransferRateLimit? limit = null)
+        CancellationToken token, IProgress<uint>? progress, TransferRateLimit? limit = null)
     {
         string hash = file.FileHash ?? throw new InvalidDataException(
             "A reverse transfer requires the published WinMX file identifier.");
@@ -151,6 +151,38 @@ internal static class WpnDownload
             await ReceivePayloadAsync(stream, output, file.Number, true, timeout,
                 progress, limit);
         });
+    }
+
+    /// <summary>
+    /// Finishes a download whose partial file already holds every byte: the hash is checked and
+    /// the file moved to the destination without asking the source. False when there is nothing
+    /// complete to finish; a complete file that fails the check is emptied and refused.
+    /// </summary>
+    internal static async Task<bool> TryFinishSavedDownloadAsync(
+        WpnLookup file, string destination, CancellationToken token, IProgress<uint>? progress = null)
+    {
+        token.ThrowIfCancellationRequested();
+        if (file.FileHash is not { } hash || PartialPath(file, destination) is not { } partial ||
+            !File.Exists(partial) || PartialBytes(file, destination) != file.Number) return false;
+        await SaveResumableAsync(file, destination, hash, partial, progress, _ => Task.CompletedTask);
+        return true;
+    }
+
+    /// <summary>
+    /// Reads an 8100 queue notice (u16 position) or an 8140 failure notice (reason text) that
+    /// follows the source's handle, name and path, echoed as in the request for this file.
+    /// </summary>
+    internal static (ushort? Position, string? Failure)? ReadTransferNotice(
+        ushort type, ReadOnlySpan<byte> payload, WpnLookup file)
+    {
+        if (!WpnSession.ReadLookupRecipient(ref payload, out var source) || source != file.Recipient ||
+            !ReadString(ref payload, out var path) || !path.Equals(file.Text, StringComparison.Ordinal))
+            return null;
+        if (type == 8100)
+            return payload.Length == 2 ? (BinaryPrimitives.ReadUInt16LittleEndian(payload), null) : null;
+        return ReadString(ref payload, out var reason) && payload.IsEmpty
+            ? (null, reason.Length == 0 ? "The source refused the transfer." : reason)
+            : null;
     }
 
     private static async Task SaveResumableAsync(
@@ -197,7 +229,7 @@ internal static class WpnDownload
     {
         using var peer = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
         await peer.ConnectAsync(endpoint, timeout.Token);
-        await using var stream = peer.GetStream();
+        using var stream = peer.GetStream();
         await SendGetAsync(stream, nickname, file.Text, "0", timeout.Token);
         await ReceiveFileAsync(stream, file.Number, destination, timeout, progress, limit);
     }
@@ -285,7 +317,7 @@ internal static class WpnDownload
         string temporary = destination + "." + Guid.NewGuid().ToString("N") + ".part";
         try
         {
-            await using (var output = new FileStream(temporary, FileMode.CreateNew,
+            using (var output = new FileStream(temporary, FileMode.CreateNew,
                 FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
                 await ReceivePayloadAsync(stream, output, size, false, timeout, progress, limit);
             File.Move(temporary, destination);

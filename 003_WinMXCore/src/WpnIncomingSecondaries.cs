@@ -282,23 +282,26 @@ internal sealed class WpnIncomingSecondaries
             // An unknown name gets the 5003 lookup frame echoing the target.
             return WpnSession.BuildLookupRequest(5003, target);
         }
+        // If the host and a peer share a name, the host's values win. Uptime is in seconds,
+        // clamped to uint.MaxValue (90,500 ms after connecting gives 90), and zero for the host.
+        return BuildWhoisReply(target, host?.Speed ?? peer!.Peer.Speed,
+            peer is null ? 0 : (uint)Math.Min(uint.MaxValue, (Environment.TickCount64 - peer.ConnectedAt) / 1000),
+            (uint)(host?.Files.Length ?? peer!.Shares.Count));
+    }
+
+    internal static byte[] BuildWhoisReply(WpnRecipient target, ushort speed, uint onlineSeconds, uint shareCount)
+    {
         byte[] recipient = Encoding.Latin1.GetBytes(target.Handle + "\0" + target.Name + "\0");
         // The layout is speed at 0, uptime seconds at 2 and share count at 6. Bytes 8 to 12 stay
-        // zero, and so does uptime for the host.
+        // zero.
         byte[] suffix = new byte[13];
-        // If the host and a peer share a name, the host's values win.
-        BinaryPrimitives.WriteUInt16LittleEndian(suffix, host?.Speed ?? peer!.Peer.Speed);
-        if (peer is not null)
-        {
-            // Uptime is in seconds, clamped to uint.MaxValue. For example, 90,500 ms after
-            // connecting this writes 90.
-            BinaryPrimitives.WriteUInt32LittleEndian(suffix.AsSpan(2), (uint)Math.Min(uint.MaxValue, (Environment.TickCount64 - peer.ConnectedAt) / 1000));
-        }
-        BinaryPrimitives.WriteUInt16LittleEndian(suffix.AsSpan(6), (ushort)(host?.Files.Length ?? peer!.Shares.Count));
+        BinaryPrimitives.WriteUInt16LittleEndian(suffix, speed);
+        BinaryPrimitives.WriteUInt32LittleEndian(suffix.AsSpan(2), onlineSeconds);
+        BinaryPrimitives.WriteUInt16LittleEndian(suffix.AsSpan(6), (ushort)shareCount);
         return ChatPacket.Frame(5002, [.. recipient, .. suffix]);
     }
 
-    private static byte[] BuildBrowseEntry(WpnRecipient target, WpnShareEntry file)
+    internal static byte[] BuildBrowseEntry(WpnRecipient target, WpnShareEntry file)
     {
         byte[] result = Encoding.Latin1.GetBytes(FormattableString.Invariant($"{target.Handle}\0{target.Name}\0{file.WirePath}\0"));
         byte[] metadata = new byte[24];

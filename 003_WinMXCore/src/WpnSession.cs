@@ -178,7 +178,13 @@ public sealed class WpnSession : IDisposable
                 // Attempts cancelled because a sibling won or the caller stopped are not logged as
                 // failures.
                 if (!batchToken.IsCancellationRequested)
+                {
                     diagnostic?.Invoke($"Secondary candidate {index + 1}/{candidates.Length} failed: {DescribeAttemptFailure(ex)}.");
+                    Trace.WriteLine($"Peer {peer.TcpEndpoint} failed: {ex.Message}");
+                    if (diagnostic is not null)
+                        foreach (var line in PeerCacheClient.DiagnoseConnectionFailure(ex))
+                            diagnostic($"Peer {peer.TcpEndpoint}: {line}");
+                }
                 return (default, ex);
             }
         }
@@ -741,10 +747,31 @@ public sealed class WpnSession : IDisposable
 
     private async Task KeepAliveAsync(PeriodicTimer timer, CancellationToken token)
     {
-        // The first ping goes out one minute after listening starts; a failed send ends the pings
-        // and surfaces when the listen loop exits.
+        // With uploads enabled, the slot counts go out as soon as listening starts, so the primary
+        // knows them at once; the first ping follows one minute later. A failed send ends the
+        // pings and surfaces when the listen loop exits.
+        if (uploads is { } uploader)
+        {
+            var slots = uploader.GetSlotCounts();
+            await SendWithin8sAsync(WpnChannelBrowser.BuildQueueStatus(slots.Uploads, slots.Downloads), token)
+                .ConfigureAwait(false);
+        }
         while (await timer.WaitForNextTickAsync(token).ConfigureAwait(false))
-            await SendAsync(WpnChannelBrowser.BuildKeepAliveRequest(), token).ConfigureAwait(false);
+            await SendWithin8sAsync(WpnChannelBrowser.BuildKeepAliveRequest(), token).ConfigureAwait(false);
+    }
+
+    private async Task SendWithin8sAsync(byte[] frame, CancellationToken token)
+    {
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(TimeSpan.FromSeconds(8));
+        try { await SendAsync(frame, timeout.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        {
+            // Disposing the client unblocks the pending frame read in ListenAsync, so the session
+            // ends instead of hanging on a stalled link.
+            client.Dispose();
+            throw new TimeoutException("The primary connection stopped accepting keep-alive traffic.");
+        }
     }
 
     public static Task<bool> TryFinishSavedDownloadAsync(
@@ -754,9 +781,15 @@ public sealed class WpnSession : IDisposable
         WpnDownload.PartialPath(file, destination);
     public static uint GetPartialDownloadBytes(WpnLookup file, string destination) =>
         WpnDownload.PartialBytes(file, destination);
+    /// <summary>
+    /// A hash-based match is used only when the hash is 40 hex digits and its first 32 digits are
+    /// not all zero. Otherwise two files count as the same only when their lookups are equal.
+    /// </summary>
     public static bool SameDownload(WpnLookup first, WpnLookup second) =>
         first.Type == 7100 && second.Type == 7100 &&
-        first.Number == second.Number && (first == second || WpnSearch.IsAlternate(first, second));
+        first.Number == second.Number && (first == second || first.FileHash is { Length: 40 } hash &&
+        hash.All(Uri.IsHexDigit) && hash.AsSpan(0, 32).IndexOfAnyExcept('0') >= 0 &&
+        WpnSearch.IsAlternate(first, second));
 
     /// <summary>
     /// Requests a file from its source and receives it, retrying with increasing delays. A source

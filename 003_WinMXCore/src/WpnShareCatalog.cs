@@ -4,13 +4,21 @@ internal static class WpnShareCatalog
 {
     /// <summary>
     /// Files over int.MaxValue bytes, with characters outside 32 to 255, or that fail to open are
-    /// skipped without notice.
+    /// skipped without notice. Entries already published (previous) keep their upload folders, so
+    /// appended files reuse them and new folders avoid their names.
     /// </summary>
-    internal static List<WpnShareEntry> Scan(IReadOnlyList<SharedFile> files, CancellationToken token)
+    internal static List<WpnShareEntry> Scan(IReadOnlyList<SharedFile> files, CancellationToken token,
+        IReadOnlyList<WpnShareEntry>? previous = null)
     {
         var entries = new List<WpnShareEntry>();
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var names_by_folder = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var entry in previous ?? [])
+        {
+            var published = entry.Folder[(entry.Folder.LastIndexOf('\\') + 1)..];
+            names.Add(published);
+            if (entry.LocalPath is { } local) names_by_folder.TryAdd(Path.GetDirectoryName(local) ?? "", published);
+        }
         foreach (var file in files)
         {
             token.ThrowIfCancellationRequested();
