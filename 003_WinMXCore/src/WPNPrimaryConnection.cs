@@ -58,6 +58,41 @@ public sealed class WpnPrimaryConnection : IDisposable
         IncomingTcpPort = (ushort)incoming.Endpoint.Port;
     }
     public ushort IncomingTcpPort { get; }
+
+    /// <summary>
+    /// Signs in to the peer cache (CacheConfig: host, port 7940, TCP 6699, UDP 6257, MaxPeers)
+    /// and builds the connection from the observed address and opening request it returns. Port
+    /// 0 picks free ports.
+    /// </summary>
+    public static async Task<WpnPrimaryConnection> ConnectAsync(string cacheHost, int cachePort,
+        ushort tcpPort, ushort udpPort, int maxPeers, CancellationToken token)
+    {
+        var udp = new UdpClient(new IPEndPoint(IPAddress.Any, udpPort));
+        var tcp = new TcpClient(AddressFamily.InterNetwork);
+        try
+        {
+            if (tcpPort == 0)
+            {
+                // The listener is bound by the constructor, after sign-in, so a free port is found first.
+                var probe = new TcpListener(IPAddress.Any, 0);
+                probe.Start();
+                tcpPort = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            udpPort = (ushort)((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+            deadline.CancelAfter(TimeSpan.FromSeconds(15));
+            await tcp.ConnectAsync(cacheHost, cachePort, deadline.Token);
+            var (cipher, observed, verified, opening) = await PeerCacheClient.SignInPrimaryAsync(
+                tcp.GetStream(), tcpPort, udpPort, 16, deadline.Token);
+            return new WpnPrimaryConnection(udp, tcp, cipher, observed, tcpPort, udpPort, verified, opening, maxPeers);
+        }
+        catch
+        {
+            udp.Dispose(); tcp.Dispose();
+            throw;
+        }
+    }
     public int IncomingSecondaryCount => secondaries.Count;
     public uint PublishedFileCount => (uint)(secondaries.LocalLibrary?.Files.Length ?? 0);
     public int ActiveUploadCount => secondaries.LocalLibrary?.Uploads.ActiveCount ?? 0;

@@ -53,6 +53,168 @@ internal sealed class WpnIncomingSecondaries
     private sealed record PendingDownload(OnlinePeer Downloader, OnlinePeer Uploader, WpnRecipient Source, long ExpiresAt, bool Confirmed = false);
 
     /// <summary>
+    /// Serves one secondary: the key-block answer, the login (answered with 1120 carrying the
+    /// number that completes its name), then every frame until the link closes. Frames this
+    /// primary cannot answer go to relay.
+    /// </summary>
+    internal async Task ServeAsync(Stream stream, byte[] key,
+        Func<ushort, byte[], string, CancellationToken, ValueTask> relay, CancellationToken token,
+        Func<IReadOnlyList<WpnChannel>> listedRooms,
+        Func<CancellationToken, Task<IReadOnlyList<WpnChannel>>> fetchChannels,
+        WpnRecipient primary, IPAddress? address)
+    {
+        if (!slots.Wait(0)) return;
+        OnlinePeer? self = null;
+        var background = new List<Task>();
+        try
+        {
+            WinMxChatCipher cipher;
+            ushort type;
+            byte[] fields;
+            using (var signIn = CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                signIn.CancelAfter(TimeSpan.FromSeconds(10));
+                cipher = await WpnPrimaryHandshake.AcceptClientBlockAsync(stream, key, signIn.Token).ConfigureAwait(false);
+                (type, fields) = await WpnChannelBrowser.ReadFrameAsync(stream, cipher, signIn.Token).ConfigureAwait(false);
+            }
+            if (type != WpnChannelBrowser.LoginType || WpnChannelBrowser.ReadLogin(fields) is not { } login) return;
+            var writer = new SemaphoreSlim(1);
+            async Task Send(byte[] frame)
+            {
+                await writer.WaitAsync(token).ConfigureAwait(false);
+                try
+                {
+                    using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    deadline.CancelAfter(TimeSpan.FromSeconds(10));
+                    cipher.Encrypt(frame);
+                    await stream.WriteAsync(frame, deadline.Token).ConfigureAwait(false);
+                }
+                catch { stream.Dispose(); throw; }
+                finally { writer.Release(); }
+            }
+            ushort id;
+            lock (allocated)
+            {
+                do nextId = (ushort)(nextId % 65535 + 1); while (allocated.Contains(nextId));
+                id = nextId;
+                allocated.Add(id);
+            }
+            self = new(new(id, Named(login.BaseName, id), login.Speed, login.UploadPort), Environment.TickCount64, Send, address);
+            connected[id] = self;
+            await Send(NameFrame(id)).ConfigureAwait(false);
+            while (true)
+            {
+                (type, fields) = await WpnChannelBrowser.ReadFrameAsync(stream, cipher, token).ConfigureAwait(false);
+                switch (type)
+                {
+                    case WpnChannelBrowser.LoginType when WpnChannelBrowser.ReadLogin(fields) is { } rename:
+                        // A new login on the same link is a rename: the number is kept.
+                        var renamed = self with { Peer = new(id, Named(rename.BaseName, id), rename.Speed, rename.UploadPort) };
+                        connected[id] = self = renamed;
+                        await Send(NameFrame(id)).ConfigureAwait(false);
+                        break;
+                    case 4003:
+                        foreach (var entry in WpnSharedFiles.ReadBatch(fields))
+                            if (self.Shares.Count < MaximumSharesPerPeer) self.Shares[entry.WirePath] = entry;
+                        break;
+                    case 5001 when ReadLocalTarget(fields, primary) is { } target:
+                        await Send(BuildLocalWhoisReply(target)).ConfigureAwait(false);
+                        break;
+                    case 7001 when ReadLocalTarget(fields, primary) is { } target:
+                        await SendBrowseAsync(self, target).ConfigureAwait(false);
+                        break;
+                    case 5100 when ReadMessageRequest(fields, primary) is { } message:
+                        await ForwardMessageAsync(self, primary, message.Target, message.Message).ConfigureAwait(false);
+                        break;
+                    case 5199 when ReadMessageAcknowledgement(fields, primary) is { } acknowledgement:
+                        await AcknowledgeMessageAsync(self, acknowledgement.Id, acknowledgement.Sender).ConfigureAwait(false);
+                        break;
+                    case 8001 when ReadTransferTarget(fields, primary, 3) is { } download:
+                        await ForwardDownloadAsync(self, primary, download.Source, download.Path, fields.AsSpan(fields.Length - 3).ToArray()).ConfigureAwait(false);
+                        break;
+                    case WpnUpload.ConfirmType when ReadTransferTarget(fields, primary, 3) is { } confirmed:
+                        await ConfirmDownloadAsync(self, confirmed.Source, confirmed.Path).ConfigureAwait(false);
+                        break;
+                    case 8010 when ReadTransferTarget(fields, primary, 0) is { } reverse:
+                        await ForwardReverseCallbackAsync(self, primary, reverse.Source, reverse.Path).ConfigureAwait(false);
+                        break;
+                    case 6000 when WpnSearch.ReadRequest(fields) is { } search:
+                        await SearchAsync(self, primary, search.Id, search.Query).ConfigureAwait(false);
+                        break;
+                    case 9101:
+                        foreach (var room in listedRooms()) await Send(WpnChannelBrowser.BuildChannel(room)).ConfigureAwait(false);
+                        // The network's rooms arrive later; the link keeps being served meanwhile.
+                        background.RemoveAll(task => task.IsCompleted);
+                        if (background.Count == 0) background.Add(SendNetworkChannelsAsync(Send, fetchChannels, token));
+                        break;
+                    case 909 or 7002 or 6001 or WpnChannelBrowser.QueueStatusType or WpnChannelBrowser.KeepAliveType:
+                        break;
+                    default:
+                        await relay(type, fields, self.Peer.Name, token).ConfigureAwait(false);
+                        break;
+                }
+            }
+        }
+        finally
+        {
+            if (self is not null)
+            {
+                connected.TryRemove(self.Peer.Id, out _);
+                lock (allocated) allocated.Remove(self.Peer.Id);
+            }
+            slots.Release();
+            try { await Task.WhenAll(background).ConfigureAwait(false); }
+            catch (Exception exception) when (exception is IOException or SocketException or OperationCanceledException
+                or ObjectDisposedException or InvalidDataException) { }
+        }
+    }
+
+    private static string Named(string baseName, ushort id) => FormattableString.Invariant($"{baseName}_{id:00000}");
+
+    private static byte[] NameFrame(ushort id)
+    {
+        var suffix = new byte[2];
+        BinaryPrimitives.WriteUInt16LittleEndian(suffix, id);
+        return ChatPacket.Frame(WpnChannelBrowser.NameAssigned, suffix);
+    }
+
+    /// <summary>A browse answer: one entry per file of the host library or the peer, then 7110; 7120 for an unknown user.</summary>
+    private async Task SendBrowseAsync(OnlinePeer requester, WpnRecipient target)
+    {
+        IEnumerable<WpnShareEntry>? files = FindHost(target.Name)?.Files ?? FindPeer(target.Name)?.Shares.Values;
+        if (files is null)
+        {
+            await requester.Send(WpnSession.BuildLookupRequest(7120, target)).ConfigureAwait(false);
+            return;
+        }
+        foreach (var file in files) await requester.Send(BuildBrowseEntry(target, file)).ConfigureAwait(false);
+        await requester.Send(WpnSession.BuildLookupRequest(7110, target)).ConfigureAwait(false);
+    }
+
+    /// <summary>Answers a search from the host library and the other secondaries' shares.</summary>
+    private async Task SearchAsync(OnlinePeer requester, WpnRecipient primary, uint id, string query)
+    {
+        var owners = connected.Values.Where(peer => peer != requester)
+            .Select(peer => (Name: peer.Peer.Name, Files: (IEnumerable<WpnShareEntry>)peer.Shares.Values));
+        if (LocalLibrary is { } host) owners = owners.Prepend((host.Name, host.Files));
+        var results = owners.SelectMany(owner => owner.Files.Where(file => WpnSearch.Matches(query, file))
+                .Select(file => WpnSearch.Result(id, primary with { Name = owner.Name }, file)))
+            .Take(MaximumLocalSearchResults).ToArray();
+        foreach (var result in results) await requester.Send(result).ConfigureAwait(false);
+    }
+
+    private static async Task SendNetworkChannelsAsync(Func<byte[], Task> send,
+        Func<CancellationToken, Task<IReadOnlyList<WpnChannel>>> fetchChannels, CancellationToken token)
+    {
+        IReadOnlyList<WpnChannel> rooms;
+        // Without an observed address, or when the cache link fails, only the listed rooms are sent.
+        try { rooms = await fetchChannels(token).ConfigureAwait(false); }
+        catch (Exception exception) when (exception is InvalidDataException or IOException or SocketException
+            or OperationCanceledException or ObjectDisposedException) { return; }
+        foreach (var room in rooms) await send(WpnChannelBrowser.BuildChannel(room)).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// trailingBytes is the exact count of bytes that must follow the path. The source must sit on
     /// this primary, and the path must be 1 to 1024 characters with no control characters or
     /// quotes.
