@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using SyleVio.Updates;
 using WinMX.Core;
 
 internal static class Program
@@ -10,14 +11,23 @@ internal static class Program
 		var stopping = new CancellationTokenSource();
 		try
 		{
+			if (args is ["--self-test"])
+			{
+				await RoomTest.RunAsync();
+				return 0;
+			}
 			var directory = AppContext.BaseDirectory;
-			var configPath = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(directory, "Room Host.json");
+			var configPath = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(directory, "Room Host.ini");
 			// Relative files such as the host key resolve beside the settings file, not the
 			// executable.
 			directory = Path.GetDirectoryName(configPath) ?? directory;
-			var configuration = JsonUtilities.Load<Configuration>(configPath);
+			ServerDiagnostics.Start(configPath);
+			var original = File.ReadAllText(configPath);
+			var configuration = ConfigFile.Read(original);
 
 			var address = await ResolveAddress(configuration.Address, configuration.AllowRemote);
+			if (address is null && configuration.PeerCache is null)
+				throw new FormatException("Server address = auto in remote mode needs a Peer Cache to learn the public address.");
 
 			Console.CancelKeyPress += (_, e) =>
 			{
@@ -26,16 +36,89 @@ internal static class Program
 				stopping.Cancel();
 			};
 
+			var remote = configuration.AllowRemote;
+			var hostKey = configuration.HostPassword ?? MigrationKey(directory);
+			if (!ValidCredential(hostKey, remote))
+				throw new FormatException("Set a valid Host password. Remote passwords need at least 16 characters.");
+			var listing = new RoomListing(remote && configuration.PeerCache is not null, configuration.PeerCache?.PublicRoomLimit ?? 1);
+			var live = new LiveConfigFile(configPath, original, configuration, Accounts, listing, remote);
+			var rooms = new List<HostedRoom>();
+			Task peers = Task.CompletedTask;
+			try
+			{
+				foreach (var settings in configuration.Rooms.Where(settings => settings.Online))
+				{
+					var room = new HostedRoom(settings.Name, "", remote, settings.Port, Path.Combine(directory, $"Room {settings.Port} bans.txt"),
+						message => ServerDiagnostics.Write($"Room TCP {settings.Port}: {message}"), settings.Capacity, hostKey,
+						Accounts(settings.Accounts, remote), settings.RequirePassword != 0 ? settings.Password : null, settings.Topic, settings.Motto,
+						settings.VisibilityAccess, settings.RedirectAccess, listing.SetVisibility, settings.DisabledCommands,
+						settings.BlockWords ? settings.BlockedWords : null, Path.Combine(directory, $"Room {settings.Port} blocked users.txt"),
+						Path.Combine(directory, "Chat Logs"), settings.LogChat, settings.ConnectionsPerIp, settings.BotCompatibility)
+					{ Configure = live.ForRoom(settings), PublishedAddress = address };
+					rooms.Add(room);
+					if (settings.Listed) Log($"{settings.Name}: {listing.SetVisibility(room, true)}");
+					if (address is not null) Log($"{settings.Name}: {room.AddressFor(address)}");
+				}
+				ServerDiagnostics.Write($"Started {rooms.Count} room(s).");
+				await using var controls = new RoomControls(rooms, Log, stopping.Token);
+				Log("Room controls: " + controls.Address);
+				if (configuration.PeerCache is { } cache) peers = ListRoomsAsync(cache, listing, rooms, address is null, stopping.Token);
+				_ = StartupUpdate.NotifyConsoleAsync("lordalix", 1, "LORDALIX", "lordalix.html");
+				Log("Press Ctrl+C to stop.");
+				await Task.Delay(Timeout.Infinite, stopping.Token);
+			}
+			finally
+			{
+				await stopping.CancelAsync();
+				await peers;
+				foreach (var room in rooms) room.Dispose();
+				ServerDiagnostics.Write("Stopped.");
+			}
 			return 0;
 		}
-		catch (OperationCanceledException)
+		catch (OperationCanceledException) when (stopping.IsCancellationRequested)
 		{
 			return 0;
 		}
 		catch (Exception exception)
 		{
+			ServerDiagnostics.Write(exception.ToString());
 			Console.Error.WriteLine(exception.Message);
 			return 1;
+		}
+	}
+
+	/// <summary>
+	/// Signs in to the peer cache as a primary and lists the chosen rooms while the link lasts,
+	/// signing in again 30 seconds after a loss. With Server address = auto, the address the
+	/// cache saw becomes the rooms' published address.
+	/// </summary>
+	private static async Task ListRoomsAsync(CacheConfig cache, RoomListing listing, IReadOnlyList<HostedRoom> rooms, bool discover, CancellationToken token)
+	{
+		while (!token.IsCancellationRequested)
+		{
+			try
+			{
+				using var primary = await WpnPrimaryConnection.ConnectAsync(cache.Host, cache.Port, cache.TcpPort, cache.UdpPort, cache.MaxPeers, token);
+				if (discover)
+					foreach (var room in rooms)
+					{
+						room.PublishedAddress = primary.ObservedAddress;
+						Log("Room address: " + room.AddressFor(primary.ObservedAddress));
+					}
+				listing.Attach(primary);
+				Log($"Signed in to the peer cache {cache.Host}:{cache.Port}.");
+				try { await primary.ListenAsync(primary.CreateIdentity("LORDALIX"), token); }
+				finally { listing.Detach(); }
+				Log("The peer network link closed.");
+			}
+			catch (Exception exception) when (!token.IsCancellationRequested)
+			{
+				ServerDiagnostics.Write("Peer cache: " + exception);
+				Log("Peer cache: " + exception.Message);
+			}
+			try { await Task.Delay(TimeSpan.FromSeconds(30), token); }
+			catch (OperationCanceledException) { }
 		}
 	}
 
@@ -74,10 +157,16 @@ internal static class Program
 		return accounts.ToArray();
 	}
 
-	private static async Task<IPAddress> ResolveAddress(string configured, bool remote)
+	/// <summary>
+	/// auto is loopback locally; in remote mode it is null until the peer cache reports the
+	/// address it saw.
+	/// </summary>
+	private static async Task<IPAddress?> ResolveAddress(string configured, bool remote)
 	{
 		if (string.IsNullOrWhiteSpace(configured))
 			throw new FormatException("Set Server address to auto, an IPv4 address or a DNS name.");
+		if (configured.Equals("auto", StringComparison.OrdinalIgnoreCase))
+			return remote ? null : IPAddress.Loopback;
 
 		if (!IPAddress.TryParse(configured, out var literal))
 		{
