@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using PeerCache;
 using WinMX.Core;
 
 namespace Tests;
@@ -9,8 +10,123 @@ namespace Tests;
 /// The peer-network secondary (WpnSession) against the project's own primary, signed in to the
 /// peer cache stand-in, all on loopback; then the rules those jobs rest on.
 /// </summary>
-public sealed class WpnSessionTests
+public sealed class WpnSessionTests : IDisposable
 {
+    private static readonly string Host = IPAddress.Loopback.ToString();
+    private readonly PeerCacheServer cache = new(IPAddress.Loopback, 0);
+    private readonly CancellationTokenSource timeout = new(TimeSpan.FromSeconds(40));
+    private readonly List<IDisposable> owned = [];
+    private WpnPrimaryConnection? primary;
+
+    public void Dispose()
+    {
+        timeout.Cancel();
+        foreach (var item in owned) item.Dispose();
+        cache.Dispose();
+    }
+
+    // ---- jobs against the project's own primary ----------------------------------------------
+
+    [Fact]
+    public async Task SignsInThroughTheCacheAndRenames()
+    {
+        var session = await JoinAsync("Alice");
+        var primaryIdentity = (await PrimaryAsync()).CreateIdentity("");
+        Assert.Matches("^Alice[0-9]{3}_[0-9]{5}$", session.Identity.Name);
+        Assert.Equal(primaryIdentity with { Name = session.Identity.Name }, session.Identity);
+
+        var changed = new TaskCompletionSource<WpnRecipient>();
+        session.IdentityChanged += (_, identity) => changed.TrySetResult(identity);
+        await session.RenameAsync("Carol", ConnectionType.Cable);
+        Assert.Matches("^Carol[0-9]{3}_[0-9]{5}$", session.Identity.Name);
+        Assert.Equal(session.Identity, await changed.Task.WaitAsync(timeout.Token));
+    }
+
+    [Fact]
+    public async Task PrivateMessageReachesAnotherSecondaryAndReportsDelivery()
+    {
+        var alice = await JoinAsync("Alice");
+        var bob = await JoinAsync("Bob");
+        var received = new TaskCompletionSource<WpnPrivateMessage>();
+        bob.PrivateMessage += message => received.TrySetResult(message);
+        var delivered = new TaskCompletionSource<(WpnRecipient, string)>();
+        alice.DeliveryNotice += (target, status) => delivered.TrySetResult((target, status));
+
+        await alice.SendPrivateAsync(bob.Identity, "Hello Bob");
+        var message = await received.Task.WaitAsync(timeout.Token);
+        Assert.Equal((alice.Identity, "Hello Bob"), (message.Sender, message.Text));
+        Assert.Equal((bob.Identity, "SENT"), await delivered.Task.WaitAsync(timeout.Token));
+    }
+
+    [Fact]
+    public async Task WhoisAndBrowseShowAnotherSecondarysShares()
+    {
+        using var folder = new TempFolder();
+        var content = Bytes(5000, 7);
+        var alice = await JoinAsync("Alice");
+        var bob = await JoinAsync("Bob");
+        await ShareAsync(alice, folder, content);
+
+        var whois = Assert.Single(await LookupAsync(bob, alice.Identity, false));
+        Assert.Equal(5002, whois.Type);
+        Assert.Contains("Shared files: 1", whois.Text);
+        var browse = await LookupAsync(bob, alice.Identity, true);
+        Assert.Equal([7100, 7110], browse.Select(reply => (int)reply.Type));
+        Assert.Equal(Lookup(content) with { Recipient = alice.Identity, Text = browse[0].Text }, browse[0]);
+        Assert.EndsWith(@"\Music\song.mp3", browse[0].Text);
+    }
+
+    [Fact]
+    public async Task LocalSearchFindsAnotherSecondarysFile()
+    {
+        using var folder = new TempFolder();
+        var alice = await JoinAsync("Alice");
+        var bob = await JoinAsync("Bob");
+        await ShareAsync(alice, folder, Bytes(5000, 7));
+
+        var id = bob.NewSearchId();
+        var found = new TaskCompletionSource<WpnSearchResult>();
+        bob.SearchResult += result => found.TrySetResult(result);
+        await bob.SearchAsync(id, "song", WpnSearchMode.Any);
+        var result = await found.Task.WaitAsync(timeout.Token);
+        Assert.Equal((id, alice.Identity, 7100), (result.SearchId, result.File.Recipient, (int)result.File.Type));
+        Assert.EndsWith("song.mp3", result.File.Text);
+        Assert.Equal(1, bob.SearchesPerMinute);
+    }
+
+    [Fact]
+    public async Task DirectDownloadResumesAPartFile()
+    {
+        using var folder = new TempFolder();
+        var content = Bytes(5000, 7);
+        var alice = await JoinAsync("Alice", FreePort());
+        var bob = await JoinAsync("Bob");
+        await ShareAsync(alice, folder, content);
+        var file = (await LookupAsync(bob, alice.Identity, true))[0];
+        var destination = Path.Combine(folder.Path, "copy.mp3");
+        File.WriteAllBytes(WpnSession.GetPartialDownloadPath(file, destination)!, content[..1500]);
+
+        var reports = new List<uint>();
+        await bob.DownloadAsync(file, destination, timeout.Token, new Reports(reports), maxRetries: 0);
+        Assert.Equal(content, File.ReadAllBytes(destination));
+        Assert.False(File.Exists(WpnSession.GetPartialDownloadPath(file, destination)));
+        // The saved bytes counted first; only the rest came from the source.
+        Assert.Equal(1500u, reports[0]);
+    }
+
+    [Fact]
+    public async Task ChannelListShowsTheRoomThePrimaryLists()
+    {
+        using var folder = new TempFolder();
+        var host = await PrimaryAsync();
+        var room = host.CreateHostedRoom("Lobby", "Owner", false, Path.Combine(folder.Path, "bans.txt"), null, 20);
+        host.SetListedRoom(room);
+        var bob = await JoinAsync("Bob");
+
+        var rooms = await bob.FetchChannelsAsync(timeout.Token);
+        Assert.Contains(room.Describe(room.AddressFor(IPAddress.Loopback)), rooms);
+    }
+
     // ---- rules -------------------------------------------------------------------------------
 
     [Fact]
@@ -74,6 +190,70 @@ public sealed class WpnSessionTests
     }
 
     // ---- helpers -----------------------------------------------------------------------------
+
+    private async Task<WpnPrimaryConnection> PrimaryAsync()
+    {
+        if (primary is null)
+        {
+            primary = await WpnPrimaryConnection.ConnectAsync(Host, cache.Port, 0, 0, 8, timeout.Token);
+            owned.Add(primary);
+        }
+        return primary;
+    }
+
+    private async Task<WpnSession> JoinAsync(string nickname, ushort uploadPort = 0)
+    {
+        await PrimaryAsync();
+        var session = await WpnSession.ConnectAsync(Host, cache.Port, nickname, ConnectionType.Dsl, _ => { },
+            timeout.Token, uploadPort: uploadPort);
+        owned.Add(session);
+        _ = session.ListenAsync();
+        return session;
+    }
+
+    /// <summary>Publishes Music/song.mp3 holding content.</summary>
+    private static async Task ShareAsync(WpnSession session, TempFolder folder, byte[] content)
+    {
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(folder.Path, "Music")).FullName, "song.mp3");
+        File.WriteAllBytes(path, content);
+        Assert.Equal((1, 0), await session.PublishSharedFilesAsync([new SharedFile(path, content.Length)]));
+    }
+
+    /// <summary>A whois (up to its 5002/5003) or browse (up to its 7110/7120) of target.</summary>
+    private async Task<List<WpnLookup>> LookupAsync(WpnSession from, WpnRecipient target, bool browse)
+    {
+        var replies = new List<WpnLookup>();
+        var done = new TaskCompletionSource();
+        void Reply(WpnLookup reply)
+        {
+            if (reply.Recipient != target) return;
+            lock (replies) replies.Add(reply);
+            if (reply.Type is 5002 or 5003 or 7110 or 7120) done.TrySetResult();
+        }
+        from.LookupReply += Reply;
+        try
+        {
+            await from.RequestLookupAsync(target, browse);
+            await done.Task.WaitAsync(timeout.Token);
+        }
+        finally { from.LookupReply -= Reply; }
+        lock (replies) return [.. replies];
+    }
+
+    private static ushort FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Any, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return (ushort)port;
+    }
+
+    /// <summary>Records progress on the reporting thread, in order.</summary>
+    private sealed class Reports(List<uint> reports) : IProgress<uint>
+    {
+        public void Report(uint value) { lock (reports) reports.Add(value); }
+    }
 
     private static byte[] Bytes(int length, int seed)
     {
