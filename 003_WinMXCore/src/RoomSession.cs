@@ -91,12 +91,7 @@ public sealed class RoomSession
                 {
                     oneByte = true;
                 }
-                finally
-                {
-                    await writer.WaitAsync(CancellationToken.None);
-                    stream = null;
-                    writer.Release();
-                }
+                finally { stream = null; }
             }
         }
         catch (Exception error) when (token.IsCancellationRequested
