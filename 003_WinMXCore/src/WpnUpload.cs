@@ -78,13 +78,13 @@ internal sealed class WpnUpload : IDisposable
 
     /// <summary>
     /// Answers a relayed request (primary handle, downloader, path, 3 flag bytes): the downloader
-    /// may fetch the path within a minute. Returns the confirmation frame for the primary, or null
-    /// without a listener, the file or a free slot.
+    /// may fetch the path, or have it pushed, within a minute. Returns the confirmation frame for
+    /// the primary, or null without the file or a free slot.
     /// </summary>
     internal byte[]? Confirm(ReadOnlySpan<byte> fields)
     {
         var rest = fields;
-        if (listener is null || !WpnDownload.ReadString(ref rest, out _) ||
+        if (!WpnDownload.ReadString(ref rest, out _) ||
             !WpnDownload.ReadString(ref rest, out var user) || !WpnDownload.ReadString(ref rest, out var path) ||
             rest.Length != 3 || IsIgnored?.Invoke(user) == true || Find(path) is null) return null;
         lock (gate)
@@ -109,13 +109,7 @@ internal sealed class WpnUpload : IDisposable
             !WpnDownload.ReadString(ref rest, out var path) || rest.Length != 6 ||
             IsIgnored?.Invoke(user) == true || Find(path) is not { } entry) return;
         var endpoint = new IPEndPoint(new IPAddress(rest[..4].ToArray()), BinaryPrimitives.ReadUInt16LittleEndian(rest[4..]));
-        if (endpoint.Port == 0) return;
-        lock (gate)
-        {
-            if (active >= slotLimit) return;
-            active++;
-        }
-        _ = PushAsync(endpoint, ownName, user, entry);
+        if (endpoint.Port != 0 && Claim(user, path) is not null) _ = PushAsync(endpoint, ownName, user, entry);
     }
 
     private async Task PushAsync(IPEndPoint endpoint, string ownName, string user, WpnShareEntry entry)
@@ -215,18 +209,7 @@ internal sealed class WpnUpload : IDisposable
             throw new InvalidDataException("The transfer request is malformed.");
         var user = text[..open];
         var path = text[(open + 2)..^2];
-        var now = Environment.TickCount64;
-        WpnShareEntry? entry;
-        lock (gate)
-        {
-            var index = authorized.FindIndex(grant => grant.ExpiresAt > now &&
-                grant.User.Equals(user, StringComparison.OrdinalIgnoreCase) &&
-                grant.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
-            entry = index < 0 ? null : Find(path);
-            if (entry is null) return;
-            authorized.RemoveAt(index);
-            active++;
-        }
+        if (Claim(user, path) is not { } entry) return;
         try
         {
             await stream.WriteAsync(Encoding.ASCII.GetBytes(entry.Size.ToString(CultureInfo.InvariantCulture)),
@@ -234,6 +217,22 @@ internal sealed class WpnUpload : IDisposable
             await SendFileAsync(stream, user, entry, single[0] == 'M', deadline).ConfigureAwait(false);
         }
         finally { lock (gate) active--; }
+    }
+
+    /// <summary>Takes the confirmed grant for the user and path, and with it an active slot.</summary>
+    private WpnShareEntry? Claim(string user, string path)
+    {
+        var now = Environment.TickCount64;
+        lock (gate)
+        {
+            var index = authorized.FindIndex(grant => grant.ExpiresAt > now &&
+                grant.User.Equals(user, StringComparison.OrdinalIgnoreCase) &&
+                grant.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
+            if (index < 0 || Find(path) is not { } entry) return null;
+            authorized.RemoveAt(index);
+            active++;
+            return entry;
+        }
     }
 
     /// <summary>Sends the whole file, or answers ranges until the downloader closes.</summary>
