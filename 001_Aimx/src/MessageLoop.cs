@@ -47,6 +47,8 @@ internal static partial class Program
                 case 102:
                     admitted = true;
                     status("Joined room");
+                    // The room sees the bot's name in colour: the first half red, the rest green.
+                    await session.RenameAsync(ChatColours.ToWire($"#c224#{self[..(self.Length / 2)]}#c28#{self[(self.Length / 2)..]}#c28#") + botName[self.Length..], token);
                     if (login != null) await session.SendTextAsync(login, token);
                     if (roomPassword != null) await session.SendTextAsync("/login " + roomPassword, token);
                     if (!string.IsNullOrWhiteSpace(s.JoinMessage)) await say(s.JoinMessage);
