@@ -30,7 +30,7 @@ class Handler(BaseHTTPRequestHandler):
             self.send_error(404)
             return
         try:
-            body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", "0"))) or b"{}")
+            body = json.loads(self.read_body() or b"{}")
             reply = json.dumps(answer(body)).encode()
         except (ValueError, AttributeError):
             self.send_error(400, "Expected a JSON chat request.")
@@ -40,6 +40,17 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Length", str(len(reply)))
         self.end_headers()
         self.wfile.write(reply)
+
+    def read_body(self):
+        # .NET's PostAsJsonAsync sends the body chunked, without a Content-Length.
+        if "chunked" not in self.headers.get("Transfer-Encoding", "").lower():
+            return self.rfile.read(int(self.headers.get("Content-Length", "0")))
+        body = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            body += self.rfile.read(size)
+            self.rfile.readline()
+        self.rfile.readline()
+        return body
 
     def log_message(self, format, *args):
         sys.stderr.write("model stand-in: " + format % args + "\n")
