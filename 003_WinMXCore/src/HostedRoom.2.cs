@@ -310,7 +310,7 @@ public sealed partial class HostedRoom : IDisposable
             }
             return;
         }
-        string[] parsed = message.Split(' ', 2, StringSplitOptions.TrimEntries);
+        string[] parsed = message.Split(new[] { ' ' }, 2).Select(piece => piece.Trim()).ToArray();
         // Lower-cases the command and maps /emote and /action to /me and /message to /msg.
         string command = CanonicalCommand(parsed[0]);
         string argument = parsed.Length == 2 ? parsed[1] : "";

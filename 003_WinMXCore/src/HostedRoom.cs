@@ -114,7 +114,7 @@ public sealed partial class HostedRoom : IDisposable
             {
                 (type, payload) = await ReadAsync(stream, cipher, token);
                 if (type != 200) continue;
-                string[] login = ReadText(payload, 0).Split(' ', 2, StringSplitOptions.TrimEntries);
+                string[] login = ReadText(payload, 0).Split(new[] { ' ' }, 2).Select(piece => piece.Trim()).ToArray();
                 bool isLogin = login[0].Equals("/login", StringComparison.OrdinalIgnoreCase);
                 if (passwordHash is not { } required || (isLogin && login.Length == 2 && CryptographicOperations.FixedTimeEquals(required, HashPassword(login[1])))) break;
                 await SendWithDeadlineAsync(guest, 210, Text(isLogin ? "Incorrect room password." : "This room requires /login followed by the room password."), token);

@@ -47,6 +47,35 @@ namespace WinMX.Core
         {
             public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
         }
+
+        extension(System.Text.RegularExpressions.RegexOptions)
+        {
+            /// <summary>net48 has only the backtracking engine.</summary>
+            public static System.Text.RegularExpressions.RegexOptions NonBacktracking => System.Text.RegularExpressions.RegexOptions.None;
+        }
+
+        extension(Volatile)
+        {
+            public static int Read(in int location) { int value = location; Thread.MemoryBarrier(); return value; }
+            public static T Read<T>(in T location) where T : class? { T value = location; Thread.MemoryBarrier(); return value; }
+        }
+
+        public static string Replace(this string text, string oldValue, string newValue, StringComparison comparison)
+        {
+            var result = new System.Text.StringBuilder();
+            int start = 0;
+            for (int found; (found = text.IndexOf(oldValue, start, comparison)) >= 0; start = found + oldValue.Length)
+                result.Append(text, start, found - start).Append(newValue);
+            return result.Append(text, start, text.Length - start).ToString();
+        }
+
+        /// <summary>Cancelling stops the listener, which ends the pending accept.</summary>
+        public static async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken token)
+        {
+            using var registration = token.Register(listener.Stop);
+            try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+            catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
+        }
     }
 }
 #endif
