@@ -44,7 +44,7 @@ public class RoomHostTests
             var run = guest.RunAsync(RoomAddress.Endpoint(address), address, "Guest001_00001", message => inbox.Writer.TryWrite(message), timeout.Token);
             while ((await inbox.Reader.ReadAsync(timeout.Token)).Type != 102) { }
             await guest.SendTextAsync("/login " + File.ReadAllText(Path.Combine(directory, "Host Key.txt")).Trim(), timeout.Token);
-            while ((await inbox.Reader.ReadAsync(timeout.Token)).Text != "Room access: Host.") { }
+            while ((await inbox.Reader.ReadAsync(timeout.Token)).Text != "You are the room host.") { }
             // Ctrl+C on the console arrives as SIGINT; the host stops and exits with 0.
             Process.Start("kill", ["-INT", host.Id.ToString()]).WaitForExit();
             await host.WaitForExitAsync(timeout.Token);
