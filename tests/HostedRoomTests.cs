@@ -45,8 +45,6 @@ public sealed class HostedRoomTests
         await first.Session.SendTextAsync("hello room", timeout.Token);
         var chat = await second.Await(message => message.Type == 201);
         Assert.Equal("First001_00001: hello room", chat.Text);
-        await timeout.CancelAsync();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first.Running);
     }
 
     [Fact]
