@@ -143,7 +143,7 @@ internal sealed class WpnUpload : IDisposable
         while (!lifetime.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await server.AcceptTcpClientAsync(lifetime.Token).ConfigureAwait(false); }
+            try { client = await server.AcceptTcpClientAsync().ConfigureAwait(false); }
             catch (Exception exception) when (exception is SocketException or ObjectDisposedException or OperationCanceledException)
             {
                 if (lifetime.IsCancellationRequested) return;
