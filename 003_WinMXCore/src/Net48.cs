@@ -47,6 +47,16 @@ namespace WinMX.Core
         {
             public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
         }
+
+        extension(System.Net.Sockets.TcpListener listener)
+        {
+            /// <summary>Cancelling stops the listener, which ends the pending accept.</summary>
+            public async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken token)
+            {
+                using (token.Register(listener.Stop))
+                    return await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+            }
+        }
     }
 }
 #endif
