@@ -117,6 +117,9 @@ public sealed class WpnPrimaryTests : IDisposable
             await WpnDownload.ReceiveAsync(endpoint, secondary.Name, file, destination, timeout.Token);
 
             Assert.Equal(content, await File.ReadAllBytesAsync(destination, timeout.Token));
+            // The primary's confirmation allows one transfer: a second request gets no size.
+            await Assert.ThrowsAnyAsync<IOException>(() => WpnDownload.ReceiveAsync(
+                endpoint, secondary.Name, file, Path.Combine(folder, "again.mp3"), timeout.Token));
         }
         finally { Directory.Delete(folder, true); }
     }
