@@ -87,7 +87,7 @@ internal static class WpnChannelBrowser
         return ChatPacket.Frame(QueueStatusType, payload);
     }
 
-    /// <summary>Any frame keeps a link alive; this one carries nothing and gets no answer.</summary>
+    /// <summary>An empty frame that keeps the link busy; the primary does not answer it.</summary>
     internal static byte[] BuildKeepAliveRequest() => ChatPacket.Frame(KeepAliveType);
 
     /// <summary>Channel row: u32 users, u32 limit, then the room address and topic.</summary>
