@@ -51,7 +51,7 @@ internal static partial class Program
                     await session.RenameAsync(ChatColours.ToWire($"#c224#{self[..(self.Length / 2)]}#c28#{self[(self.Length / 2)..]}#c28#") + botName[self.Length..], token);
                     if (login != null) await session.SendTextAsync(login, token);
                     if (roomPassword != null) await session.SendTextAsync("/login " + roomPassword, token);
-                    if (!string.IsNullOrWhiteSpace(s.JoinMessage)) await say(s.JoinMessage);
+                    if (!string.IsNullOrWhiteSpace(s.JoinMessage)) await say(s.JoinMessage!);
                     continue;
                 case 300 or 301:
                     topic = PlainText(message.Text);
@@ -101,9 +101,9 @@ internal static partial class Program
                     ?? s.Triggers.FirstOrDefault(trigger => trigger.Key.TrimStart('!').Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
             }
             if (string.IsNullOrWhiteSpace(reply)) continue;
-            if (games.IsJoke(reply)) joking[user] = now.AddMinutes(5);
+            if (games.IsJoke(reply!)) joking[user] = now.AddMinutes(5);
             quiet[user] = now.AddSeconds(question.Success ? 2 : 1);
-            await say(reply);
+            await say(reply!);
         }
 
         async Task<string> AnswerAsync(Settings s, string user, string q, bool inJoke, DateTimeOffset now)
@@ -130,14 +130,14 @@ internal static partial class Program
                 var googleKey = Environment.GetEnvironmentVariable("AIMX_GOOGLE_KEY");
                 var found = string.IsNullOrWhiteSpace(googleKey) || string.IsNullOrWhiteSpace(s.GoogleSearchEngine)
                     ? await WebLookup.WikipediaAsync(web, search.Groups["q"].Value, token)
-                    : await WebLookup.GoogleAsync(web, googleKey, s.GoogleSearchEngine, search.Groups["q"].Value, s.RoomTopic, token);
+                    : await WebLookup.GoogleAsync(web, googleKey, s.GoogleSearchEngine!, search.Groups["q"].Value, s.RoomTopic, token);
                 return found ?? "I found nothing for that search.";
             }
             // Conversations are kept for 30 minutes, with the last two exchanges passed on.
             var turns = history.TryGetValue(user, out var kept) && now - kept.Seen < TimeSpan.FromMinutes(30) ? kept.Turns : [];
             var guide = s.Guides.FirstOrDefault(guide => guide.Keywords.Any(word => Regex.IsMatch(q, @"\b" + Regex.Escape(word) + @"\b", Words)));
             string answer;
-            if (!string.IsNullOrWhiteSpace(s.AiModel)) answer = await ModelAnswerAsync(model, s.AiModel, q, turns, guide, token);
+            if (!string.IsNullOrWhiteSpace(s.AiModel)) answer = await ModelAnswerAsync(model, s.AiModel!, q, turns, guide, token);
             else if (answerWithAi != null) answer = await answerWithAi(q, turns, guide, token);
             else return "Offline AI is not available in this room. Ask the host to add it." + (s.InternetSearch ? $" To look something up, use {botCommand} search followed by your question." : "");
             history[user] = (now, [.. turns.TakeLast(2), new("user", q), new("assistant", answer)]);

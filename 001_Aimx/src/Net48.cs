@@ -53,5 +53,61 @@ internal static class Net48Runtime
     {
         internal static nint Zero => IntPtr.Zero;
     }
+
+    // The console bot's files (Program, SelfTest, ShareAudit) need these too.
+    internal static async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken token)
+    {
+        using (token.Register(listener.Stop))
+        {
+            try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+            catch (Exception error) when (token.IsCancellationRequested && error is ObjectDisposedException or System.Net.Sockets.SocketException or InvalidOperationException)
+            { throw new OperationCanceledException(token); }
+        }
+    }
+
+    internal static string Replace(this string text, string oldValue, string? newValue, StringComparison comparison)
+    {
+        var result = new System.Text.StringBuilder();
+        int start = 0;
+        for (int found; (found = text.IndexOf(oldValue, start, comparison)) >= 0; start = found + oldValue.Length)
+            result.Append(text, start, found - start).Append(newValue);
+        return result.Append(text, start, text.Length - start).ToString();
+    }
+
+    internal static IEnumerable<TResult> Select<TResult>(this System.Text.RegularExpressions.MatchCollection matches, Func<System.Text.RegularExpressions.Match, TResult> selector) =>
+        matches.Cast<System.Text.RegularExpressions.Match>().Select(selector);
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Array ranges (array[a..b]) compile to this on newer .NET.</summary>
+    internal static class RuntimeHelpers
+    {
+        internal static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(array.Length);
+            return array.AsSpan(offset, length).ToArray();
+        }
+    }
+}
+
+namespace System.IO.Enumeration
+{
+    internal static class FileSystemName
+    {
+        /// <summary>'*' matches any run of characters and '?' any one character.</summary>
+        internal static bool MatchesSimpleExpression(ReadOnlySpan<char> expression, ReadOnlySpan<char> name, bool ignoreCase = true)
+        {
+            if (expression.Length == 0) return name.Length == 0;
+            if (expression[0] == '*')
+            {
+                for (int skip = 0; skip <= name.Length; skip++)
+                    if (MatchesSimpleExpression(expression[1..], name[skip..], ignoreCase)) return true;
+                return false;
+            }
+            return name.Length > 0 && (expression[0] == '?' || (ignoreCase ? char.ToUpperInvariant(expression[0]) == char.ToUpperInvariant(name[0]) : expression[0] == name[0]))
+                && MatchesSimpleExpression(expression[1..], name[1..], ignoreCase);
+        }
+    }
 }
 #endif

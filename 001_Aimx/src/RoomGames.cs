@@ -13,7 +13,7 @@ internal sealed class RoomGames(string[] questions, string[] customJokes) {
     /// answer as alternatives. If no line parses with both parts non-empty, three built-in
     /// questions are used instead.
     /// </summary>
-    private readonly (string Question, string Answer)[] trivia = questions.Select(line => line.Split('|', 2, StringSplitOptions.TrimEntries)).Where(parts => parts.Length == 2 && parts.All(part => part.Length > 0)).Select(parts => (parts[0], parts[1])).ToArray() is { Length: > 0 } parsed ? parsed : [("Which planet is known as the Red Planet?", "Mars"), ("How many strings does a standard guitar have?", "Six|6"), ("Which instrument has 88 keys on a standard full-size model?", "Piano")];
+    private readonly (string Question, string Answer)[] trivia = questions.Select(line => line.Split(['|'], 2).Select(part => part.Trim()).ToArray()).Where(parts => parts.Length == 2 && parts.All(part => part.Length > 0)).Select(parts => (parts[0], parts[1])).ToArray() is { Length: > 0 } parsed ? parsed : [("Which planet is known as the Red Planet?", "Mars"), ("How many strings does a standard guitar have?", "Six|6"), ("Which instrument has 88 keys on a standard full-size model?", "Piano")];
     /// <summary>
     /// The built-in jokes are used only when the custom list is empty. Custom jokes are
     /// deduplicated ignoring case.

@@ -264,7 +264,7 @@ static class SelfTest
     {
         using CancellationTokenSource stop = new(TimeSpan.FromSeconds(10));
         TaskCompletionSource joined = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        using TcpListener listener = new(IPAddress.Loopback, 0);
+        TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
         // Port 0 lets the OS pick a free port, so the address is built from the bound endpoint
         // after Start.
@@ -337,6 +337,7 @@ static class SelfTest
         finally
         {
             await stop.CancelAsync();
+            listener.Stop();
             // Closing the listener can end the bot with EndOfStreamException. This is tolerated
             // only once stop has been cancelled.
             try { await bot; }

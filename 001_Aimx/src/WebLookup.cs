@@ -147,7 +147,7 @@ internal static class RoomFiles
             {
                 // The count of 2 keeps any later '|' inside the address. The last part is always
                 // the address.
-                var parts = line.Split('|', 2, StringSplitOptions.TrimEntries);
+                var parts = line.Split(['|'], 2).Select(part => part.Trim()).ToArray();
                 var url = parts[^1];
                 if (!url.Contains("://", StringComparison.Ordinal)) url = "https://" + url;
                 if (url.Length > 153 || url.Any(char.IsWhiteSpace) || !Uri.TryCreate(url, UriKind.Absolute, out var uri) ||
