@@ -62,7 +62,9 @@ internal sealed class BotWindow : Form {
 		Button configuration = new() { Text = "Configuration folder", AutoSize = true };
 		configuration.Click += (_, _) => {
 			Directory.CreateDirectory(RoomFiles.DirectoryPath);
-			Process.Start(new ProcessStartInfo(RoomFiles.DirectoryPath) { UseShellExecute = true });
+			// Without a program that opens folders (Mono on a bare X server), the path is shown instead.
+			try { Process.Start(new ProcessStartInfo(RoomFiles.DirectoryPath) { UseShellExecute = true }); }
+			catch (System.ComponentModel.Win32Exception) { Append(RoomFiles.DirectoryPath); }
 		};
 		Button refreshConfig = new() { Text = "Refresh configuration", AutoSize = true };
 		refreshConfig.Click += (_, _) => RefreshConfiguration();
@@ -286,7 +288,7 @@ internal sealed class BotWindow : Form {
 			RoomSession visitor = new(new WinMxChatCipher());
 			// Only type 201 messages carrying the [AIMX] tag are considered. The greeting check
 			// expects {name} to render as "DemoGuest" for this login.
-			guest = Task.Run(() => visitor.RunAsync(RoomAddress.Endpoint(localAddress), localAddress, "DemoGuest001_00001", message => { if (message.Type == 201 && message.Text.Contains("[AIMX]", StringComparison.Ordinal)) { PostLog(message.Text); if (message.Text.EndsWith("Welcome, DemoGuest!")) greeted.TrySetResult(); if (message.Text.Contains("TRIGGERS", StringComparison.Ordinal) || message.Text.Contains("Commands: ", StringComparison.Ordinal)) answered.TrySetResult(); } }, ct), ct);
+			guest = Task.Run(() => visitor.RunAsync(RoomAddress.Endpoint(localAddress), localAddress, "DemoGuest001_00001", message => { if (message.Type == 201 && message.Text.Contains("[AIMX]", StringComparison.Ordinal)) { PostLog(ChatColours.PlainText(message.Text)); if (message.Text.EndsWith("Welcome, DemoGuest!")) greeted.TrySetResult(); if (message.Text.Contains("TRIGGERS", StringComparison.Ordinal) || message.Text.Contains("Commands: ", StringComparison.Ordinal)) answered.TrySetResult(); } }, ct), ct);
 			await greeted.Task.WaitAsync(ct);
 			Append("DemoGuest: TRIGGERS");
 			await visitor.SendTextAsync("TRIGGERS", ct);
