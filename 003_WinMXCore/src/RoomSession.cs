@@ -136,10 +136,13 @@ public sealed class RoomSession
             byte[] frame = ChatPacket.Frame(type, payload);
             cipher.Encrypt(frame);
             try { await target.WriteAsync(frame, token); }
-            catch
+            catch (Exception error)
             {
                 // A partly written frame leaves the cipher out of step with the room.
                 target.Dispose();
+                // Mono ends a write cut off by the cancelled session with an I/O error instead.
+                if (token.IsCancellationRequested && error is IOException or SocketException or ObjectDisposedException)
+                    throw new OperationCanceledException("The room session was cancelled.", error, token);
                 throw;
             }
         }
