@@ -29,8 +29,9 @@ public class RoomHostTests
         string directory = Directory.CreateTempSubdirectory("lordalix-test-").FullName;
         File.WriteAllText(Path.Combine(directory, "Room Host.ini"), "[Server]\nServer address = 127.0.0.1\n[Room 1]\nChannel name = Started Room\nTCP port = 0\n");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(typeof(ConfigFile).Assembly.Location);
+        // env restores Ctrl+C (SIGINT) for the host even when this runner was started with it ignored.
+        var start = new ProcessStartInfo("env") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string argument in new[] { "--default-signal=INT", "dotnet", typeof(ConfigFile).Assembly.Location }) start.ArgumentList.Add(argument);
         start.ArgumentList.Add(Path.Combine(directory, "Room Host.ini"));
         using var host = Process.Start(start)!;
         try
@@ -45,7 +46,7 @@ public class RoomHostTests
             while ((await inbox.Reader.ReadAsync(timeout.Token)).Type != 102) { }
             await guest.SendTextAsync("/login " + File.ReadAllText(Path.Combine(directory, "Host Key.txt")).Trim(), timeout.Token);
             while ((await inbox.Reader.ReadAsync(timeout.Token)).Text != "You are the room host.") { }
-            // Ctrl+C on the console arrives as SIGINT; the host stops and exits with 0.
+            // Ctrl+C arrives as SIGINT; the host stops and exits with 0.
             Process.Start("kill", ["-INT", host.Id.ToString()]).WaitForExit();
             await host.WaitForExitAsync(timeout.Token);
             Assert.Equal(0, host.ExitCode);
