@@ -62,7 +62,7 @@ internal static class Program
 				ServerDiagnostics.Write($"Started {rooms.Count} room(s).");
 				await using var controls = new RoomControls(rooms, Log, stopping.Token);
 				Log("Room controls: " + controls.Address);
-				if (configuration.PeerCache is { } cache) peers = ListRoomsAsync(cache, listing, rooms, address is null, stopping.Token);
+				if (remote && configuration.PeerCache is { } cache) peers = ListRoomsAsync(cache, listing, rooms, address is null, stopping.Token);
 				_ = StartupUpdate.NotifyConsoleAsync("lordalix", 1, "LORDALIX", "lordalix.html");
 				Log("Press Ctrl+C to stop.");
 				await Task.Delay(Timeout.Infinite, stopping.Token);
@@ -112,7 +112,8 @@ internal static class Program
 				finally { listing.Detach(); }
 				Log("The peer network link closed.");
 			}
-			catch (Exception exception) when (!token.IsCancellationRequested)
+			catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
+			catch (Exception exception)
 			{
 				ServerDiagnostics.Write("Peer cache: " + exception);
 				Log("Peer cache: " + exception.Message);
