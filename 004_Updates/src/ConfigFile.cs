@@ -54,6 +54,8 @@ internal static class ConfigFile
                 item.Room.Text("Topic"),
                 item.Room.Text("Motto"),
                 item.Room.Flag("Online", true),
+                // Unset access levels are Admin, the room's own default, since a live reload refuses
+                // anything lower.
                 item.Room.Choice("Visible access", RoomAccess.Admin),
                 item.Room.Choice("Redirect access", RoomAccess.Admin),
                 item.Room.List("Disabled commands"),
@@ -62,7 +64,7 @@ internal static class ConfigFile
                 item.Room.List("Blocked words"),
                 item.Room.Flag("Log chat", false),
                 item.Room.Number("Connections per IP", 5, 0, HostedRoom.MaximumParticipants),
-                item.Room.Choice("Bot compatibility", BotCompatibility.Native))).ToArray(),
+                item.Room.Choice("Bot compatibility", BotCompatibility.None))).ToArray(),
             cache?.Host.Length > 0 ? cache : null,
             server.Text("Host password"));
         foreach (var section in sections) section.CheckLabels();
