@@ -24,9 +24,7 @@ public static class ChatPacket
     /// <summary>
     /// Non-empty, and every character printable Latin-1 (U+0020–U+007E or U+00A0–U+00FF).
     /// </summary>
-    public static bool IsWireRoomAddress(string value) => IsWireText(value);
-
-    internal static bool IsWireText(string value) =>
+    public static bool IsWireRoomAddress(string value) =>
         !string.IsNullOrEmpty(value) && value.All(character => character is >= ' ' and <= '~' or >= '\u00A0' and <= '\u00FF');
 }
 
@@ -92,5 +90,5 @@ public static class ChatUsername
     /// <summary>
     /// Non-empty, and every character printable Latin-1. Callers check the length.
     /// </summary>
-    public static bool IsWireName(string name) => ChatPacket.IsWireText(name);
+    public static bool IsWireName(string name) => ChatPacket.IsWireRoomAddress(name);
 }

@@ -1,6 +1,5 @@
 #if NETFRAMEWORK
 // What the Polyfill package lacks for the net48 build of WinMX.Core.
-global using Polyfills;
 
 namespace System.Threading
 {

@@ -21,14 +21,7 @@ public sealed class WinMxChatCipher
     /// <summary>
     /// Neither flag changes the key schedule: a client and a server agree whatever each was given.
     /// </summary>
-    public WinMxChatCipher(bool autoChat = true, bool caseInsensitiveEcho = true)
-    {
-        AutoChat = autoChat;
-        CaseInsensitiveEcho = caseInsensitiveEcho;
-    }
-
-    public bool AutoChat { get; }
-    public bool CaseInsensitiveEcho { get; }
+    public WinMxChatCipher(bool autoChat = true, bool caseInsensitiveEcho = true) { }
 
     /// <summary>
     /// The id a 16-byte key block carries (80 primary peer, 82 secondary login, 87 hosted room),
