@@ -5,12 +5,13 @@ using WinMX.Core;
 
 namespace Tests;
 
-public sealed class WpnPrimaryTests : IDisposable
+/// <summary>The peer cache stand-in on loopback, and primaries signed in to it; both test files use it.</summary>
+public abstract class PeerCacheLoopback : IDisposable
 {
-    private static readonly string Host = IPAddress.Loopback.ToString();
-    private readonly PeerCacheServer cache = new(IPAddress.Loopback, 0);
-    private readonly CancellationTokenSource timeout = new(TimeSpan.FromSeconds(30));
-    private readonly List<IDisposable> owned = [];
+    protected static readonly string Host = IPAddress.Loopback.ToString();
+    protected readonly PeerCacheServer cache = new(IPAddress.Loopback, 0);
+    protected readonly CancellationTokenSource timeout = new(TimeSpan.FromSeconds(40));
+    protected readonly List<IDisposable> owned = [];
 
     public void Dispose()
     {
@@ -19,13 +20,16 @@ public sealed class WpnPrimaryTests : IDisposable
         cache.Dispose();
     }
 
-    private async Task<WpnPrimaryConnection> StartPrimaryAsync()
+    protected async Task<WpnPrimaryConnection> StartPrimaryAsync()
     {
         var primary = await WpnPrimaryConnection.ConnectAsync(Host, cache.Port, 0, 0, 8, timeout.Token);
         owned.Add(primary);
         return primary;
     }
+}
 
+public sealed class WpnPrimaryTests : PeerCacheLoopback
+{
     private async Task<(NetworkStream Stream, WinMxChatCipher Cipher, string Name)> SignInSecondaryAsync(
         WpnPrimaryConnection primary, string baseName)
     {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using PeerCache;
 using WinMX.Core;
 
 namespace Tests;
@@ -10,20 +9,9 @@ namespace Tests;
 /// The peer-network secondary (WpnSession) against the project's own primary, signed in to the
 /// peer cache stand-in, all on loopback; then the rules those jobs rest on.
 /// </summary>
-public sealed class WpnSessionTests : IDisposable
+public sealed class WpnSessionTests : PeerCacheLoopback
 {
-    private static readonly string Host = IPAddress.Loopback.ToString();
-    private readonly PeerCacheServer cache = new(IPAddress.Loopback, 0);
-    private readonly CancellationTokenSource timeout = new(TimeSpan.FromSeconds(40));
-    private readonly List<IDisposable> owned = [];
     private WpnPrimaryConnection? primary;
-
-    public void Dispose()
-    {
-        timeout.Cancel();
-        foreach (var item in owned) item.Dispose();
-        cache.Dispose();
-    }
 
     // ---- jobs against the project's own primary ----------------------------------------------
 
@@ -191,15 +179,7 @@ public sealed class WpnSessionTests : IDisposable
 
     // ---- helpers -----------------------------------------------------------------------------
 
-    private async Task<WpnPrimaryConnection> PrimaryAsync()
-    {
-        if (primary is null)
-        {
-            primary = await WpnPrimaryConnection.ConnectAsync(Host, cache.Port, 0, 0, 8, timeout.Token);
-            owned.Add(primary);
-        }
-        return primary;
-    }
+    private async Task<WpnPrimaryConnection> PrimaryAsync() => primary ??= await StartPrimaryAsync();
 
     private async Task<WpnSession> JoinAsync(string nickname, ushort uploadPort = 0)
     {

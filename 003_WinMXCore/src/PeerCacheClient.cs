@@ -70,7 +70,7 @@ public static class PeerCacheClient
     /// welcome, which is also the opening request of the session and carries the address the
     /// cache saw and, after it, a peer the cache has verified (IPv4 and UDP port, zero for none).
     /// </summary>
-    internal static async Task<(WinMxChatCipher Cipher, IPAddress Observed, IPEndPoint VerifiedPeer, WpnPrimaryRequest Opening)>
+    internal static async Task<(WinMxChatCipher Cipher, IPEndPoint VerifiedPeer, WpnPrimaryRequest Opening)>
         SignInPrimaryAsync(Stream stream, ushort tcpPort, ushort udpPort, int freeSlots, CancellationToken token)
     {
         var cipher = await WpnChannelBrowser.ClientHandshakeAsync(stream, PrimaryKeyId, token).ConfigureAwait(false);
@@ -87,7 +87,7 @@ public static class PeerCacheClient
             throw new InvalidDataException("The peer cache did not accept the primary sign-in.");
         var verified = new IPEndPoint(new IPAddress(fields.AsSpan(WpnPrimaryRequest.Size, 4).ToArray()),
             BinaryPrimitives.ReadUInt16LittleEndian(fields.AsSpan(WpnPrimaryRequest.Size + 4)));
-        return (cipher, opening.Origin, verified, opening);
+        return (cipher, verified, opening);
     }
 
     internal static (ushort TcpPort, ushort UdpPort, int FreeSlots)? ReadPrimaryLogin(ReadOnlySpan<byte> fields) =>

@@ -83,9 +83,9 @@ public sealed class WpnPrimaryConnection : IDisposable
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
             deadline.CancelAfter(TimeSpan.FromSeconds(15));
             await tcp.ConnectAsync(cacheHost, cachePort, deadline.Token);
-            var (cipher, observed, verified, opening) = await PeerCacheClient.SignInPrimaryAsync(
+            var (cipher, verified, opening) = await PeerCacheClient.SignInPrimaryAsync(
                 tcp.GetStream(), tcpPort, udpPort, 16, deadline.Token);
-            return new WpnPrimaryConnection(udp, tcp, cipher, observed, tcpPort, udpPort, verified, opening, maxPeers);
+            return new WpnPrimaryConnection(udp, tcp, cipher, opening.Origin, tcpPort, udpPort, verified, opening, maxPeers);
         }
         catch
         {

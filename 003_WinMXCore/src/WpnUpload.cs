@@ -51,8 +51,7 @@ internal sealed class WpnUpload : IDisposable
     /// <summary>The upload slots offered and the one download a session runs at a time.</summary>
     internal (int Uploads, int Downloads) GetSlotCounts() => (Volatile.Read(ref slotLimit), 1);
     internal void SetRateLimit(int bytesPerSecond) => rate.BytesPerSecond = bytesPerSecond;
-    // 16 is WpnSession.MaximumUploadSlots.
-    internal void SetSlotLimit(int slots) => Volatile.Write(ref slotLimit, Math.Clamp(slots, 0, 16));
+    internal void SetSlotLimit(int slots) => Volatile.Write(ref slotLimit, Math.Clamp(slots, 0, WpnSession.MaximumUploadSlots));
 
     internal void RestrictFiles(IReadOnlyList<SharedFile> allowed) => Volatile.Write(ref allowedPaths,
         allowed.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase));

@@ -38,7 +38,6 @@ public sealed class PeerCacheServer : IDisposable
     }
 
     public int Port { get; }
-    public int PrimaryCount => primaries.Count;
 
     private async Task AcceptAsync()
     {
