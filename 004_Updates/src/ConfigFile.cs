@@ -34,17 +34,20 @@ internal static class ConfigFile
             else throw new FormatException($"[{section.Name}] is not a known section. Use [Server], [Connection], [Room 1] or [Room 1 Account 1].");
         }
         if (server is null || rooms.Count == 0) throw new FormatException("The settings file needs a [Server] section and at least one [Room 1] section.");
+        // Unset numbers take the records' own defaults.
+        var cacheDefaults = new CacheConfig("");
+        var roomDefaults = new RoomConfig("", 0);
         // Every [Connection] label is read even without a Peer Cache, so each is still checked.
         var cache = connection is null ? null
-            : new CacheConfig(connection.Text("Peer Cache") ?? "", connection.Port("Peer Cache port", 7940), connection.Port("TCP port", 6699),
-                connection.Port("UDP port", 6257), connection.Number("Max peers", 9, 1, 64), connection.Number("Public room limit", 1, 1, 4));
+            : new CacheConfig(connection.Text("Peer Cache") ?? "", connection.Port("Peer Cache port", cacheDefaults.Port), connection.Port("TCP port", cacheDefaults.TcpPort),
+                connection.Port("UDP port", cacheDefaults.UdpPort), connection.Number("Max peers", cacheDefaults.MaxPeers, 1, 64), connection.Number("Public room limit", cacheDefaults.PublicRoomLimit, 1, 4));
         var configuration = new Configuration(
             server.Text("Server address") ?? throw new FormatException("Set Server address to auto, an IPv4 address or a DNS name."),
             server.Flag("Allow remote guests", false),
             rooms.Select(item => new RoomConfig(
                 item.Room.Text("Channel name") ?? throw new FormatException($"[{item.Room.Name}] needs a Channel name."),
                 item.Room.Port("TCP port", null),
-                item.Room.Number("Capacity", 600, 1, HostedRoom.MaximumParticipants),
+                item.Room.Number("Capacity", roomDefaults.Capacity, 1, HostedRoom.MaximumParticipants),
                 item.Room.Flag("Show in WinMX Peer Network", false),
                 item.Accounts.Select(account => new AccountConfig(
                     account.Text("Login") ?? throw new FormatException($"[{account.Name}] needs a Login."),
@@ -63,7 +66,7 @@ internal static class ConfigFile
                 item.Room.Flag("Block words", false),
                 item.Room.List("Blocked words"),
                 item.Room.Flag("Log chat", false),
-                item.Room.Number("Connections per IP", 5, 0, HostedRoom.MaximumParticipants),
+                item.Room.Number("Connections per IP", roomDefaults.ConnectionsPerIp, 0, HostedRoom.MaximumParticipants),
                 item.Room.Choice("Bot compatibility", BotCompatibility.None))).ToArray(),
             cache?.Host.Length > 0 ? cache : null,
             server.Text("Host password"));
