@@ -1,6 +1,5 @@
 #if NETFRAMEWORK
 // What the .NET Framework 4.8 build of the window lacks and the Polyfill package does not add.
-global using System.Drawing;
 global using System.Net.Http;
 global using System.Windows.Forms;
 using System.Runtime.CompilerServices;
@@ -54,7 +53,7 @@ internal static class Net48Runtime
         internal static nint Zero => IntPtr.Zero;
     }
 
-    // The console bot's files (Program, SelfTest, ShareAudit) need these too.
+    // The console bot's files (Program, SelfTest) need these too.
     internal static async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken token)
     {
         using (token.Register(listener.Stop))
