@@ -5,7 +5,7 @@ using WinMX.Core;
 public sealed class HostedRoomTests
 {
     /// <summary>A RoomSession joined to the room, its messages queued in order.</summary>
-    private sealed class Guest
+    internal sealed class Guest
     {
         private readonly Channel<RoomMessage> inbox = Channel.CreateUnbounded<RoomMessage>();
         private readonly CancellationToken token;

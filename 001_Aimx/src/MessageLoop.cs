@@ -47,10 +47,11 @@ internal static partial class Program
                 case 102:
                     admitted = true;
                     status("Joined room");
+                    // The room password goes first: until it arrives, the room drops other frames.
+                    if (roomPassword != null) await session.SendTextAsync("/login " + roomPassword, token);
                     // The room sees the bot's name in colour: the first half red, the rest green.
                     await session.RenameAsync(ChatColours.ToWire($"#c224#{self[..(self.Length / 2)]}#c28#{self[(self.Length / 2)..]}#c28#") + botName[self.Length..], token);
                     if (login != null) await session.SendTextAsync(login, token);
-                    if (roomPassword != null) await session.SendTextAsync("/login " + roomPassword, token);
                     if (!string.IsNullOrWhiteSpace(s.JoinMessage)) await say(s.JoinMessage!);
                     continue;
                 case 300 or 301:
@@ -144,14 +145,19 @@ internal static partial class Program
             return answer;
         }
     }
-    /// <summary>Signs in to the peer network through the configured cache ("host" or "host:port") and browses new members.</summary>
-    private static async Task AuditSharesAsync(ShareAudit audit, Settings settings, Action<string> status, Func<string, string> interfaceText, CancellationToken token)
+    /// <summary>
+    /// Signs in to the peer network through the configured cache ("host" or "host:port") and browses new members, with the
+    /// session's read loop running beside the browses; stops when either ends.
+    /// </summary>
+    internal static async Task AuditSharesAsync(ShareAudit audit, Settings settings, Action<string> status, Func<string, string> interfaceText, CancellationToken token)
     {
         try
         {
             var cache = settings.PeerCache!.Trim().Split(':', 2);
             using var network = await WpnSession.ConnectAsync(cache[0], cache.Length > 1 ? int.Parse(cache[1]) : 7940, settings.Name.Trim(), ConnectionType.Unknown, status, token);
-            await audit.BrowseQueueAsync(network, settings.BlockedPatterns!, status, token);
+            using var browsing = CancellationTokenSource.CreateLinkedTokenSource(token);
+            try { await await Task.WhenAny(network.ListenAsync(), audit.BrowseQueueAsync(network, settings.BlockedPatterns!, status, browsing.Token)); }
+            finally { browsing.Cancel(); }
         }
         catch (Exception error) when (!token.IsCancellationRequested)
         {

@@ -36,6 +36,7 @@ internal sealed class BotWindow : Form {
 		layout.RowStyles.Add(new(SizeType.AutoSize));
 		layout.RowStyles.Add(new(SizeType.AutoSize));
 		layout.RowStyles.Add(new(SizeType.Percent, 100));
+		layout.ColumnStyles.Add(new(SizeType.Percent, 100));
 		Label label = new() { Text = "Room address", AutoSize = true, Margin = new(3, 3, 3, 6) };
 		layout.Controls.Add(label, 0, 0);
 		TableLayoutPanel room = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
