@@ -103,6 +103,23 @@ public sealed class WpnSessionTests : PeerCacheLoopback
     }
 
     [Fact]
+    public async Task DownloadOfAPathTheSourceDoesNotShareIsRefusedAtOnce()
+    {
+        using var folder = new TempFolder();
+        var alice = await JoinAsync("Alice", FreePort());
+        var bob = await JoinAsync("Bob");
+        await ShareAsync(alice, folder, Bytes(5000, 7));
+        var file = Lookup(Bytes(5000, 7)) with { Recipient = alice.Identity, Text = @"C:\Shared files\Music\other.mp3" };
+
+        var watch = Stopwatch.StartNew();
+        var error = await Assert.ThrowsAnyAsync<IOException>(() => bob.DownloadAsync(file, Path.Combine(folder.Path, "copy.mp3"), timeout.Token));
+        Assert.True(WpnSession.IsDownloadSourceRejected(error));
+        // Refused by the primary, not after the 30-s wait for an offer; nothing was written.
+        Assert.InRange(watch.ElapsedMilliseconds, 0, 10_000);
+        Assert.Empty(Directory.GetFiles(folder.Path));
+    }
+
+    [Fact]
     public async Task ChannelListShowsTheRoomThePrimaryLists()
     {
         using var folder = new TempFolder();
@@ -113,6 +130,26 @@ public sealed class WpnSessionTests : PeerCacheLoopback
 
         var rooms = await bob.FetchChannelsAsync(timeout.Token);
         Assert.Contains(room.Describe(room.AddressFor(IPAddress.Loopback)), rooms);
+    }
+
+    [Fact]
+    public async Task ChannelListHoldsTheListedRoomAndTheNetworksRoomsThatComeLater()
+    {
+        WpnChannel listed = new("Lobby_7F000001ABCD", 1, 20, "Here"), network = new("Music_01020304ABCD", 5, 40, "Far");
+        // The network's rooms come after more than the secondary's 4 quiet seconds.
+        await using var listener = new WpnIncomingListener(new(IPAddress.Loopback, 0), (_, client, block, token) =>
+            new WpnIncomingSecondaries(1).ServeAsync(client.GetStream(), block, (_, _, _, _) => ValueTask.CompletedTask,
+                token, () => [listed], async token => { await Task.Delay(5000, token); return [network]; },
+                new("Primary", 0x0100007F, 4000), IPAddress.Loopback));
+        var client = new TcpClient(AddressFamily.InterNetwork);
+        owned.Add(client);
+        await client.ConnectAsync(listener.Endpoint, timeout.Token);
+        var (cipher, name) = await WpnChannelBrowser.LoginWithIdentityAsync(client.GetStream(), "Bob123", ConnectionType.Dsl, timeout.Token);
+        var bob = new WpnSession(client, cipher, new(name, 0x0100007F, 4000));
+        owned.Add(bob);
+        _ = bob.ListenAsync();
+
+        Assert.Equal([listed, network], await bob.FetchChannelsAsync(timeout.Token));
     }
 
     // ---- rules -------------------------------------------------------------------------------

@@ -142,10 +142,11 @@ internal sealed class WpnIncomingSecondaries
                         await SearchAsync(self, primary, search.Id, search.Query).ConfigureAwait(false);
                         break;
                     case 9101:
-                        foreach (var room in listedRooms()) await Send(WpnChannelBrowser.BuildChannel(room)).ConfigureAwait(false);
-                        // The network's rooms arrive later; the link keeps being served meanwhile.
+                        // The listed rooms go out with the network's rooms once those are collected, so
+                        // the secondary's quiet period cannot end the list between them; the link keeps
+                        // being served meanwhile.
                         background.RemoveAll(task => task.IsCompleted);
-                        if (background.Count == 0) background.Add(SendNetworkChannelsAsync(Send, fetchChannels, token));
+                        if (background.Count == 0) background.Add(SendNetworkChannelsAsync(Send, listedRooms, fetchChannels, token));
                         break;
                     case 909 or 7002 or 6001 or WpnChannelBrowser.QueueStatusType or WpnChannelBrowser.KeepAliveType:
                         break;
@@ -203,15 +204,15 @@ internal sealed class WpnIncomingSecondaries
         foreach (var result in results) await requester.Send(result).ConfigureAwait(false);
     }
 
-    private static async Task SendNetworkChannelsAsync(Func<byte[], Task> send,
+    private static async Task SendNetworkChannelsAsync(Func<byte[], Task> send, Func<IReadOnlyList<WpnChannel>> listedRooms,
         Func<CancellationToken, Task<IReadOnlyList<WpnChannel>>> fetchChannels, CancellationToken token)
     {
         IReadOnlyList<WpnChannel> rooms;
         // Without an observed address, or when the cache link fails, only the listed rooms are sent.
         try { rooms = await fetchChannels(token).ConfigureAwait(false); }
         catch (Exception exception) when (exception is InvalidDataException or IOException or SocketException
-            or OperationCanceledException or ObjectDisposedException) { return; }
-        foreach (var room in rooms) await send(WpnChannelBrowser.BuildChannel(room)).ConfigureAwait(false);
+            or OperationCanceledException or ObjectDisposedException) { rooms = []; }
+        foreach (var room in listedRooms().Concat(rooms)) await send(WpnChannelBrowser.BuildChannel(room)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -241,9 +242,12 @@ internal sealed class WpnIncomingSecondaries
         }
         // The target must be connected, must not be the downloader, must have an address and must
         // share the exact path. A target with no transfer port is accepted only if the downloader
-        // can take a reverse callback (&& binds tighter than ||).
+        // can take a reverse callback (&& binds tighter than ||). Otherwise the downloader is
+        // refused with 8140 (an empty reason), so it does not wait for an offer.
+        byte[] refusal = ChatPacket.Frame(8140, Encoding.Latin1.GetBytes(FormattableString.Invariant($"{source.Handle}\0{source.Name}\0{path}\0\0")));
         if (FindPeer(source.Name) is not { } target0 || target0 == downloader || target0.Address is null || !target0.Shares.ContainsKey(path) || target0.Peer.TransferPort == 0 && !CanReceiveCallback(downloader))
         {
+            await TrySendAsync(downloader, refusal);
             return;
         }
         var key = (downloader.Peer.Id, target0.Peer.Id, path);
@@ -264,13 +268,14 @@ internal sealed class WpnIncomingSecondaries
         }
         byte[] request = Encoding.Latin1.GetBytes(FormattableString.Invariant($"{primary.Handle}\0{downloader.Peer.Name}\0{path}\0"));
         // If the request cannot be delivered, the slot is freed so a retry is not blocked as a
-        // duplicate.
+        // duplicate, and the downloader is refused.
         if (!await TrySendAsync(target0, ChatPacket.Frame(8120, [.. request, .. flags])))
         {
             lock (pendingDownloads)
             {
                 pendingDownloads.Remove(key);
             }
+            await TrySendAsync(downloader, refusal);
         }
     }
 
