@@ -244,10 +244,9 @@ internal sealed class WpnIncomingSecondaries
         // share the exact path. A target with no transfer port is accepted only if the downloader
         // can take a reverse callback (&& binds tighter than ||). Otherwise the downloader is
         // refused with 8140 (an empty reason), so it does not wait for an offer.
-        byte[] refusal = ChatPacket.Frame(8140, Encoding.Latin1.GetBytes(FormattableString.Invariant($"{source.Handle}\0{source.Name}\0{path}\0\0")));
         if (FindPeer(source.Name) is not { } target0 || target0 == downloader || target0.Address is null || !target0.Shares.ContainsKey(path) || target0.Peer.TransferPort == 0 && !CanReceiveCallback(downloader))
         {
-            await TrySendAsync(downloader, refusal);
+            await TrySendAsync(downloader, BuildRefusal(source, path));
             return;
         }
         var key = (downloader.Peer.Id, target0.Peer.Id, path);
@@ -275,7 +274,7 @@ internal sealed class WpnIncomingSecondaries
             {
                 pendingDownloads.Remove(key);
             }
-            await TrySendAsync(downloader, refusal);
+            await TrySendAsync(downloader, BuildRefusal(source, path));
         }
     }
 
@@ -413,6 +412,8 @@ internal sealed class WpnIncomingSecondaries
         }
         await TrySendAsync(pending.Sender, BuildDelivery(pending.Target, "SENT"));
     }
+
+    private static byte[] BuildRefusal(WpnRecipient source, string path) => ChatPacket.Frame(8140, Encoding.Latin1.GetBytes(FormattableString.Invariant($"{source.Handle}\0{source.Name}\0{path}\0\0")));
 
     private static byte[] BuildDelivery(WpnRecipient target, string status) => ChatPacket.Frame(5101, Encoding.Latin1.GetBytes(FormattableString.Invariant($"{target.Handle}\0{target.Name}\0{status}\0")));
 
