@@ -28,6 +28,16 @@ public sealed class WpnSessionTests : PeerCacheLoopback
         await session.RenameAsync("Carol", ConnectionType.Cable);
         Assert.Matches("^Carol[0-9]{3}_[0-9]{5}$", session.Identity.Name);
         Assert.Equal(session.Identity, await changed.Task.WaitAsync(timeout.Token));
+
+        // Without the read loop the primary's answer goes unread and the rename times out; the
+        // next rename is still sent, and the late answer completes it.
+        var quiet = await WpnSession.ConnectAsync(Host, cache.Port, "Dave", ConnectionType.Dsl, _ => { }, timeout.Token);
+        owned.Add(quiet);
+        await Assert.ThrowsAsync<TimeoutException>(() => quiet.RenameAsync("Erin", ConnectionType.Dsl));
+        var next = quiet.RenameAsync("Fred", ConnectionType.Dsl);
+        _ = quiet.ListenAsync();
+        await next;
+        Assert.Matches("^Fred[0-9]{3}_[0-9]{5}$", quiet.Identity.Name);
     }
 
     [Fact]
@@ -150,6 +160,8 @@ public sealed class WpnSessionTests : PeerCacheLoopback
         _ = bob.ListenAsync();
 
         Assert.Equal([listed, network], await bob.FetchChannelsAsync(timeout.Token));
+        // A stopped listener is disposed again at the end of its using block.
+        await listener.StopAsync(keepRoomSessions: false);
     }
 
     // ---- rules -------------------------------------------------------------------------------

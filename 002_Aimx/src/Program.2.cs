@@ -34,7 +34,7 @@ internal static class SelfTest
         var decoded = RoomMessages.Decode(210, fixtureBytes);
         var request = chat.Read(decoded);
         bool rejected = request is null ||
-            request.Value.Username != visible.Name ||
+            request.Value.Sender != visible.Name ||
             request.Value.Text != "AIMX what is WinMX?";
         // A name that was never observed must yield no request, even for a valid command.
         if (rejected ||

@@ -42,6 +42,7 @@ internal sealed class WpnIncomingListener : IAsyncDisposable
     private readonly Task acceptLoop;
     private readonly CancellationTokenSource lifetime = new();
     private readonly CancellationTokenSource roomLifetime = new();
+    private bool stopped;
     internal IPEndPoint Endpoint { get; }
 
     internal WpnIncomingListener(IPEndPoint endpoint,
@@ -112,11 +113,13 @@ internal sealed class WpnIncomingListener : IAsyncDisposable
 
     internal async ValueTask StopAsync(bool keepRoomSessions)
     {
+        // A listener already stopped, as one disposed after StopAsync, has nothing left to stop.
+        if (stopped) return;
         if (!keepRoomSessions) roomLifetime.Cancel();
         // Cancelling and stopping the listener ends the pending accept. The await also lasts until
         // kept room sessions finish.
         lifetime.Cancel(); listener.Stop();
         try { await acceptLoop; }
-        finally { lifetime.Dispose(); roomLifetime.Dispose(); }
+        finally { stopped = true; lifetime.Dispose(); roomLifetime.Dispose(); }
     }
 }

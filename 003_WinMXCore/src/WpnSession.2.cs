@@ -145,7 +145,7 @@ public sealed class WpnSession : IDisposable
                 attemptCancellation.Cancel();
                 double seconds = Stopwatch.GetElapsedTime(started).TotalSeconds;
                 Trace.WriteLine($"Peer {peer.TcpEndpoint} failed after " +
-                    $"{seconds:0.3}s: {error.Message}");
+                    $"{seconds:0.000}s: {error.Message}");
                 failures.Add(error is TimeoutException or OperationCanceledException
                     ? $"{peer.TcpEndpoint} timed out"
                     : DescribeAttemptFailure(error));
@@ -347,9 +347,9 @@ public sealed class WpnSession : IDisposable
         var request = new RenameRequest(screenName, fullName[..^6]);
         pendingRename = request;
         try { await SendAsync(BuildRenameRequest(request.BaseName, speed, Identity.Name,
-                  uploads?.Port ?? 0), lifetime.Token); }
+                  uploads?.Port ?? 0), lifetime.Token);
+              await request.Confirmed.Task.WaitAsync(TimeSpan.FromSeconds(12), lifetime.Token); }
         catch { if (ReferenceEquals(pendingRename, request)) pendingRename = null; throw; }
-        await request.Confirmed.Task.WaitAsync(TimeSpan.FromSeconds(12), lifetime.Token);
     }
     internal static byte[] BuildRenameRequest(string baseName, ConnectionType speed, string currentName,
         ushort uploadPort = 0, Action<WpnUploadStatus>? uploadStatus = null, int uploadSlots = 1)

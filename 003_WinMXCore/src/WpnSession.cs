@@ -505,6 +505,8 @@ public sealed class WpnSession : IDisposable
         {
             await SendAsync(BuildRenameRequest(rename.BaseName, speed, Identity.Name,
                 uploads?.Port ?? 0), lifetime.Token).ConfigureAwait(false);
+            // Times out after 12 seconds; cancelled when the connection ends.
+            await rename.Confirmed.Task.WaitAsync(TimeSpan.FromSeconds(12), lifetime.Token).ConfigureAwait(false);
         }
         catch
         {
@@ -512,8 +514,6 @@ public sealed class WpnSession : IDisposable
             Interlocked.CompareExchange(ref pendingRename, null, rename);
             throw;
         }
-        // Times out after 12 seconds; cancelled when the connection ends.
-        await rename.Confirmed.Task.WaitAsync(TimeSpan.FromSeconds(12), lifetime.Token).ConfigureAwait(false);
     }
 
     internal static byte[] BuildRenameRequest(

@@ -188,7 +188,9 @@ internal sealed class BotWindow : Form {
 			// keep their previous settings.
 			Dictionary<string, Settings> next = new(Volatile.Read(in activeSettings), StringComparer.OrdinalIgnoreCase);
 			foreach (string room in next.Keys.ToArray()) {
-				Settings? profile = room.Equals(primaryRoom, StringComparison.OrdinalIgnoreCase) ? primary : reloaded.GetValueOrDefault(room);
+				// The typed room keeps its own address, and the saved password source only when it is
+				// the saved room, as in RunAsync.
+				Settings? profile = room.Equals(primaryRoom, StringComparison.OrdinalIgnoreCase) ? primary with { Room = room, RoomPasswordEnvironment = string.Equals(room, primary.Room, StringComparison.OrdinalIgnoreCase) ? primary.RoomPasswordEnvironment : null } : reloaded.GetValueOrDefault(room);
 				if (profile is not null) next[room] = profile;
 			}
 			// Every profile is validated before the swap, so one invalid file throws and leaves
