@@ -37,7 +37,7 @@ internal static class Program
 			};
 
 			var remote = configuration.AllowRemote;
-			var hostKey = configuration.HostPassword ?? MigrationKey(directory);
+			var hostKey = configuration.HostPassword ?? ReadOrCreateHostKey(directory);
 			if (!ValidCredential(hostKey, remote))
 				throw new FormatException("Set a valid Host password. Remote passwords need at least 16 characters.");
 			var listing = new RoomListing(remote && configuration.PeerCache is not null, configuration.PeerCache?.PublicRoomLimit ?? 1);
@@ -187,7 +187,7 @@ internal static class Program
 			throw new FormatException("Use a loopback IPv4 address for local testing or one reachable IPv4 address in remote mode.");
 		return literal;
 	}
-	internal static string MigrationKey(string directory)
+	internal static string ReadOrCreateHostKey(string directory)
 	{
 		var path = Path.Combine(directory, "Host Key.txt");
 		if (File.Exists(path))
@@ -198,8 +198,8 @@ internal static class Program
 		// check.
 		var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
 		if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-		using var stream = new StreamWriter(new FileStream(path, options));
-		stream.WriteLine(value);
+		using var writer = new StreamWriter(new FileStream(path, options));
+		writer.WriteLine(value);
 		return value;
 	}
 }
@@ -207,7 +207,7 @@ internal record Configuration(string Address, bool AllowRemote, RoomConfig[] Roo
 internal record RoomConfig(
 	string Name,
 	ushort Port,
-	int Capacity = 600,
+	int Capacity = HostedRoom.MaximumParticipants,
 	bool Listed = false,
 	AccountConfig[]? Accounts = null,
 	string? Password = null,

@@ -10,8 +10,8 @@ internal static class ServerDiagnostics
     private static string? path;
     private static bool warningReported;
 
-    internal static void Start(string configuration) =>
-        path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(configuration))!, "Logs", "LORDALIX-diagnostics.log");
+    internal static void Start(string configPath) =>
+        path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(configPath))!, "Logs", "LORDALIX-diagnostics.log");
 
     internal static void Write(string message)
     {

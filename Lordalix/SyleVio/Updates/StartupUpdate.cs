@@ -67,8 +67,7 @@ internal static class StartupUpdate
     {
         var offered = await FindAsync(application, installedBuild).ConfigureAwait(false);
         if (offered is null) return;
-        var download = new Uri(Site, page).AbsoluteUri;
-        Console.WriteLine($"{name} {offered} is available. Download: {download}");
+        Console.WriteLine($"{name} {offered} is available. Download: {new Uri(Site, page).AbsoluteUri}");
         // The dialog appears only on Windows with an interactive, visible console and
         // non-redirected input. The flags ask Yes/No with a question icon and No as the default; 6
         // is the Yes result.
