@@ -23,18 +23,18 @@ static class SelfTest
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
         {
-            bool rapsList = request.RequestUri?.Host == "sylevio.com";
+            bool releases = request.RequestUri?.Host == "sylevio.com";
             // A search request must carry the "music" filter in its query and the API key header.
-            if (!rapsList && (request.RequestUri?.Host != "customsearch.googleapis.com"
+            if (!releases && (request.RequestUri?.Host != "customsearch.googleapis.com"
                 || !request.RequestUri.Query.Contains("music") || !request.Headers.Contains("x-goog-api-key")))
                 throw new InvalidOperationException("Unexpected Google request.");
-            string body = rapsList ? "<section id=\"downloads\"><h3>WinMx4u Test Build</h3></section>"
+            string body = releases ? "<section id=\"downloads\"><h3>WinMx4u Test Build</h3></section>"
                 : "{\"items\":[{\"snippet\":\"A release list.\",\"link\":\"https://example.com/releases\"},"
                 + "{\"snippet\":\"A duplicate site.\",\"link\":\"https://www.example.com/duplicate\"},"
                 + "{\"snippet\":\"Another community guide.\",\"link\":\"https://example.org/community\"}]}";
             return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
-                Content = new StringContent(body, Encoding.UTF8, rapsList ? "text/html" : "application/json")
+                Content = new StringContent(body, Encoding.UTF8, releases ? "text/html" : "application/json")
             });
         }
     }
@@ -166,8 +166,7 @@ static class SelfTest
             // This waits for the bot's own join record, matched by its uncoloured screen name.
             do
             {
-                RoomMessage message = await inbox.Reader.ReadAsync(stop.Token);
-                joined = message;
+                joined = await inbox.Reader.ReadAsync(stop.Token);
             } while (joined.Type != 114 || joined.User is null
                 || ChatUsername.ScreenName(ChatColours.PlainText(joined.User.Name)) != "AIMX");
             // The default name "AIMX" must start with the runs AI in 0xff0000 and MX in 0x00ff00.

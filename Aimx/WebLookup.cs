@@ -35,7 +35,7 @@ internal static class WebLookup
         using var response = await client.SendAsync(request, token);
         response.EnsureSuccessStatusCode();
         var document = await response.Content.ReadFromJsonAsync<JsonElement>(token);
-        var mostlyAbout = Regex.IsMatch(question, @"\b(?:win\s*mx(?:4u)?|winamax|mx\s*pie|raps\s*mx)\b", RegexOptions.IgnoreCase);
+        var aboutWinMx = Regex.IsMatch(question, @"\b(?:win\s*mx(?:4u)?|winamax|mx\s*pie|raps\s*mx)\b", RegexOptions.IgnoreCase);
         var domains = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var snippets = new List<string>(2);
         if (document.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
@@ -57,7 +57,7 @@ internal static class WebLookup
                 if (!domains.Add(domain)) continue;
                 snippets.Add($"{snippet} Source: {link}");
                 // Questions about WinMX get a second source; others take the first.
-                if (!mostlyAbout || snippets.Count == 2) break;
+                if (!aboutWinMx || snippets.Count == 2) break;
             }
         return snippets.Count == 0 ? null : string.Join(" ", snippets);
     }
@@ -295,9 +295,9 @@ internal sealed class ChatInput
         // The previous name is removed first, so a renamed member is replaced rather than kept
         // twice.
         if (frame.PreviousUser is { } old) roster.Remove(old.Name);
-        if (frame.User is not { } changed) return;
-        if (frame.Type == 115) roster.Remove(changed.Name);
-        else if (frame.Type is 110 or 111 or 112 or 113 or 114 or 116 or 117) roster.Add(changed.Name);
+        if (frame.User is not { } user) return;
+        if (frame.Type == 115) roster.Remove(user.Name);
+        else if (frame.Type is 110 or 111 or 112 or 113 or 114 or 116 or 117) roster.Add(user.Name);
     }
     internal (string Speaker, string Text)? Read(WinMX.Core.RoomMessage frame)
     {

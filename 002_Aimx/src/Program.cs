@@ -26,7 +26,7 @@ internal static partial class Program
         catch(OperationCanceledException) when(stop.IsCancellationRequested){return 0;}
         catch(Exception ex){await Console.Error.WriteLineAsync(ex.Message);return 1;}
     }
-    internal static async Task RunAsync(Settings settings,Action<string> status,CancellationToken token,HttpMessageHandler? modelHandler=null,string? password=null,Func<Settings>? useCurrentSettings=null,Func<string,IReadOnlyList<Turn>,Guide?,CancellationToken,Task<string>>? answerWithAi=null,Func<string,string>? interfaceText=null)
+    internal static async Task RunAsync(Settings settings,Action<string> status,CancellationToken token,HttpMessageHandler? modelHandler=null,string? password=null,Func<Settings>? currentSettings=null,Func<string,IReadOnlyList<Turn>,Guide?,CancellationToken,Task<string>>? answerWithAi=null,Func<string,string>? interfaceText=null)
     {
         var endpoint=RoomAddress.Endpoint(settings.Room);
         if(string.IsNullOrWhiteSpace(settings.Name)||!Regex.IsMatch(settings.Name,"^[A-Za-z0-9 -]{1,24}$"))throw new InvalidDataException("Name must be 1 to 24 letters, numbers, spaces or hyphens.");
@@ -55,7 +55,7 @@ internal static partial class Program
         var roomName=DisplayRoomName(settings.Room);var topic="";
         var history=new Dictionary<string,(DateTimeOffset Seen,List<Turn> Turns)>(StringComparer.OrdinalIgnoreCase);
         var room=session.RunAsync(endpoint,settings.Room,botName,Deliver,ct,onStatus:message=>status(message=="Joined room" ? "Room acknowledged the connection. Waiting for admission." : message));
-        var worker=ProcessMessagesAsync(messages,session,settings,useCurrentSettings,status,Say,login,key,roomPassword,botName,botCommand,roomName,topic,chat,history,model,web,ct,answerWithAi,interfaceText??(text=>text));
+        var worker=ProcessMessagesAsync(messages,session,settings,currentSettings,status,Say,login,key,roomPassword,botName,botCommand,roomName,topic,chat,history,model,web,ct,answerWithAi,interfaceText??(text=>text));
     // The first task to finish decides the outcome, and its fault is rethrown. Cancelling the
     // linked source then stops the other task, and only cancellation raised by that shutdown is
     // swallowed while both are awaited.

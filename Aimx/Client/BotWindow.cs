@@ -37,20 +37,20 @@ internal sealed class BotWindow : Form {
 		layout.RowStyles.Add(new(SizeType.AutoSize));
 		layout.RowStyles.Add(new(SizeType.Percent, 100));
 		layout.ColumnStyles.Add(new(SizeType.Percent, 100));
-		Label label = new() { Text = "Room address", AutoSize = true, Margin = new(3, 3, 3, 6) };
-		layout.Controls.Add(label, 0, 0);
-		TableLayoutPanel room = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
-		room.ColumnStyles.Add(new(SizeType.Percent, 100));
-		room.ColumnStyles.Add(new(SizeType.AutoSize));
-		room.Controls.Add(address, 0, 0);
-		room.Controls.Add(clear, 1, 0);
-		layout.Controls.Add(room, 0, 1);
+		Label addressLabel = new() { Text = "Room address", AutoSize = true, Margin = new(3, 3, 3, 6) };
+		layout.Controls.Add(addressLabel, 0, 0);
+		TableLayoutPanel addressRow = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
+		addressRow.ColumnStyles.Add(new(SizeType.Percent, 100));
+		addressRow.ColumnStyles.Add(new(SizeType.AutoSize));
+		addressRow.Controls.Add(address, 0, 0);
+		addressRow.Controls.Add(clear, 1, 0);
+		layout.Controls.Add(addressRow, 0, 1);
 		clear.Click += (_, _) => {
 			address.Clear();
 			address.Focus();
 		};
-		Label password = new() { Text = "Room login password (optional)", AutoSize = true };
-		layout.Controls.Add(password, 0, 2);
+		Label passwordLabel = new() { Text = "Room login password (optional)", AutoSize = true };
+		layout.Controls.Add(passwordLabel, 0, 2);
 		TableLayoutPanel passwordRow = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
 		passwordRow.ColumnStyles.Add(new(SizeType.Percent, 100));
 		passwordRow.ColumnStyles.Add(new(SizeType.AutoSize));
@@ -106,7 +106,7 @@ internal sealed class BotWindow : Form {
 		};
 		// Stores the source text, so each language switch translates from the original rather than
 		// from the previous translation.
-		foreach (Control control in new Control[] { label, password, showPassword, internet, start, stop, clear, trial, configuration, refreshConfig }) translatedControls.Add(control, control.Text);
+		foreach (Control control in new Control[] { addressLabel, passwordLabel, showPassword, internet, start, stop, clear, trial, configuration, refreshConfig }) translatedControls.Add(control, control.Text);
 		ApplyLanguage();
 		status.Text = languages.Text("Ready");
 		start.Click += async (_, _) => await RunAsync(false);
@@ -157,9 +157,9 @@ internal sealed class BotWindow : Form {
 		roomPassword.AccessibleName = languages.Text("Room login password");
 		languageMenu.Text = languages.Text("Language");
 		// True means left-to-right. Only Arabic and Hebrew switch the window layout.
-		bool right = languages.Current is not "ar" and not "he-IL";
-		RightToLeft = right ? RightToLeft.No : RightToLeft.Yes;
-		RightToLeftLayout = !right;
+		bool leftToRight = languages.Current is not "ar" and not "he-IL";
+		RightToLeft = leftToRight ? RightToLeft.No : RightToLeft.Yes;
+		RightToLeftLayout = !leftToRight;
 		// Room addresses and passwords stay left-to-right in every language.
 		address.RightToLeft = roomPassword.RightToLeft = RightToLeft.No;
 		PopulateLanguages();
@@ -242,7 +242,7 @@ internal sealed class BotWindow : Form {
 				// including after the finally block resets the dictionary to empty.
 				Func<Settings> current = () => Volatile.Read(ref activeSettings).GetValueOrDefault(room.Room, room);
 				try {
-					await Program.RunAsync(room, post, cancellation.Token, password: typedPassword, useCurrentSettings: current, answerWithAi: BundledModel.Available ? BundledModel.AnswerAsync : null, interfaceText: languages.Text);
+					await Program.RunAsync(room, post, cancellation.Token, password: typedPassword, currentSettings: current, answerWithAi: BundledModel.Available ? BundledModel.AnswerAsync : null, interfaceText: languages.Text);
 				}
 				catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
 				catch (Exception exception) { PostLog(room.Room + ": " + exception.Message); }

@@ -34,7 +34,6 @@ internal static class DesktopProgram {
                 // A fresh instance reads the selection saved on disk rather than the in-memory
                 // choice.
                 using var window = new BotWindow(new Languages(testDirectory));
-                _ = new Languages(Path.Combine(outputDirectory, "unused"));
                 if (window.MainMenuStrip?.Items[0].Text != expected) throw new InvalidDataException("AIMX did not apply " + id + ".");
                 using var image = new Bitmap(window.Width, window.Height);
                 window.StartPosition = FormStartPosition.Manual;
