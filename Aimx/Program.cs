@@ -89,8 +89,8 @@ internal static partial class Program
     internal static string DescribeRoom(string name,string topic)
     {
         var links=Regex.Matches(name+" "+topic,@"https?://[^\s<>""']+|\b(?:www\.)?(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+(?:com|org|net|info|io|uk|nl|de|eu|ca|au)(?:/[^\s<>""']*)?\b",RegexOptions.IgnoreCase).Select(match=>match.Value.TrimEnd('.',',',')',']',';')).Select(value=>value.Contains("://",StringComparison.Ordinal)?value:"https://"+value).Where(value=>Uri.TryCreate(value,UriKind.Absolute,out var uri) && uri.UserInfo.Length==0).Distinct(StringComparer.OrdinalIgnoreCase).Take(2).ToArray();
-        var clean=links.Length==0?"":". Website: "+string.Join(" ",links);
-        return "Current room: "+name+clean;
+        var website=links.Length==0?"":". Website: "+string.Join(" ",links);
+        return "Current room: "+name+website;
     }
     private static string PlainText(string text)=>string.Concat(ChatColours.Parse(text,null).Select(run=>run.Text));
     private static IEnumerable<string> Wrap(string text,int width)
