@@ -180,7 +180,7 @@ public sealed partial class HostedRoom : IDisposable
     public uint ParticipantLimit
     {
         get => (uint)Volatile.Read(in participantLimit);
-        set { if (value is < 1 or > (uint)HostedRoom.MaximumParticipants) throw new ArgumentOutOfRangeException(nameof(value)); Volatile.Write(ref participantLimit, (int)value); }
+        set { if (value is < 1 or > HostedRoom.MaximumParticipants) throw new ArgumentOutOfRangeException(nameof(value)); Volatile.Write(ref participantLimit, (int)value); }
     }
     internal uint ParticipantCount => (uint)Volatile.Read(in participantCount);
     internal int AcceptedJoins => Volatile.Read(in acceptedJoins);
@@ -527,8 +527,7 @@ public sealed partial class HostedRoom : IDisposable
                         {
                             peer.Operator = enabled;
                             await BroadcastAsync(0x74, [.. Identity(peer), .. User(peer, true)], token);
-                            string notice = enabled ? screenName + " has been added to admin." : screenName + " has been removed from admin.";
-                            await BroadcastAsync(210, Text(notice), token);
+                            await BroadcastAsync(210, Text(enabled ? screenName + " has been added to admin." : screenName + " has been removed from admin."), token);
                         }
                         break;
                     // Reached when the guarded case above fails: no such guest, or the target may
@@ -672,8 +671,8 @@ public sealed partial class HostedRoom : IDisposable
     {
         int split = argument.IndexOf(' ');
         if (split > 0)
-            return accounts.TryGetValue(argument[..split], out var administrator)
-                && CryptographicOperations.FixedTimeEquals(administrator.Hash, HostedRoom.HashPassword(argument[(split + 1)..])) ? administrator : null;
+            return accounts.TryGetValue(argument[..split], out var account)
+                && CryptographicOperations.FixedTimeEquals(account.Hash, HostedRoom.HashPassword(argument[(split + 1)..])) ? account : null;
         if (allowRemote || argument.Length == 0) return null;
         var passwordHash = HostedRoom.HashPassword(argument);
         var matches = accounts.Values.Where(account => CryptographicOperations.FixedTimeEquals(account.Hash, passwordHash)).Take(2).ToArray();
@@ -844,7 +843,7 @@ public sealed partial class HostedRoom : IDisposable
     private string? AdmissionLimit(string username, IPAddress? address)
     {
         if (NameInUse(username)) return "Username already in use.";
-        if (joined.Count >= (long)ParticipantLimit) return "This room is full.";
+        if (joined.Count >= ParticipantLimit) return "This room is full.";
         if (connectionsPerIp != 0 && address is not null && joined.Count(peer => address.Equals(peer.Address)) >= connectionsPerIp) return "This room has reached its connection limit for your IP address.";
         return null;
     }
@@ -913,7 +912,7 @@ public sealed partial class HostedRoom : IDisposable
         guest.Typing = typing;
         if (typing) guest.LastTypingUpdate = now;
         // The payload is a 1/0 flag byte followed by the NUL-terminated name.
-        byte[] name = Text(guest.Name), update = [typing ? (byte)1 : (byte)0, .. name];
+        byte[] update = [typing ? (byte)1 : (byte)0, .. Text(guest.Name)];
         await Task.WhenAll(joined.Where(peer => peer.SupportsTyping && !ReferenceEquals(peer, guest)).Select(peer => SendWithDeadlineAsync(peer, 0x7E40, update, token)));
     }
 

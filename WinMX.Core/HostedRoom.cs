@@ -20,12 +20,9 @@ public sealed partial class HostedRoom : IDisposable
     public event Action? ProfileChanged;
     public (string Topic, string Welcome, byte[]? PasswordHash) ReadProfile()
     {
-        var currentTopic = Volatile.Read(ref topic);
-        var currentWelcome = Volatile.Read(ref welcome);
-        var digest = Volatile.Read(ref passwordHash);
         // The digest is copied so callers cannot modify the stored hash. RestoreProfile copies its
         // input for the same reason.
-        return (currentTopic, currentWelcome, digest?.ToArray());
+        return (Volatile.Read(ref topic), Volatile.Read(ref welcome), Volatile.Read(ref passwordHash)?.ToArray());
     }
     public void RestoreProfile(string savedTopic, string savedWelcome, byte[]? savedPasswordHash)
     {
@@ -77,16 +74,16 @@ public sealed partial class HostedRoom : IDisposable
         }
         // Room address and NUL, then speed (u16), route (u32), route port (u16), files (u32) and
         // the NUL-terminated name.
-        int room = Array.IndexOf(payload, (byte)0);
-        if (type != 100 || room < 0 || payload.Length < room + 14) throw new InvalidDataException("Expected a room join.");
-        string username = ReadText(payload, room + 13);
+        int roomEnd = Array.IndexOf(payload, (byte)0);
+        if (type != 100 || roomEnd < 0 || payload.Length < roomEnd + 14) throw new InvalidDataException("Expected a room join.");
+        string username = ReadText(payload, roomEnd + 13);
         if (!ValidUsername(username)) throw new InvalidDataException("Invalid room username.");
         // The host is a loopback guest using the owner's screen name.
         bool host = local && Volatile.Read(ref owner) is { Length: > 0 } ownerName
             && ChatUsername.ScreenName(ChatColours.PlainText(username)).Equals(ownerName, StringComparison.OrdinalIgnoreCase);
-        var guest = new Guest(stream, cipher, username, BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(room + 3)),
-            BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(room + 7)), BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(room + 1)),
-            BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(room + 9)), host) { Address = address, AccountAccess = RoomAccess.User };
+        var guest = new Guest(stream, cipher, username, BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(roomEnd + 3)),
+            BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(roomEnd + 7)), BinaryPrimitives.ReadUInt16LittleEndian(payload.AsSpan(roomEnd + 1)),
+            BinaryPrimitives.ReadUInt32LittleEndian(payload.AsSpan(roomEnd + 9)), host) { Address = address, AccountAccess = RoomAccess.User };
         string? refusal;
         await gate.WaitAsync(token);
         try

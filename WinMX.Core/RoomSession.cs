@@ -59,7 +59,7 @@ public sealed class RoomSession
                     {
                         var greeting = new byte[1];
                         await network.ReadExactlyAsync(greeting, token);
-                        if (greeting[0] != (byte)'1') throw new InvalidDataException("The room did not greet with the WinMX handshake.");
+                        if (greeting[0] != '1') throw new InvalidDataException("The room did not greet with the WinMX handshake.");
                         await network.WriteAsync(cipher.CreateClientBlock(), token);
                         var reply = new byte[16];
                         await network.ReadExactlyAsync(reply, token);

@@ -98,7 +98,7 @@ public sealed class WpnPrimaryConnection : IDisposable
     public int ActiveUploadCount => secondaries.LocalLibrary?.Uploads.ActiveCount ?? 0;
     public IReadOnlyList<(string Name, uint Size)> GetPublishedFiles()
         => secondaries.LocalLibrary?.Files
-            .Select(static @file => (@file.WirePath, @file.Size)).ToArray() ?? [];
+            .Select(static file => (file.WirePath, file.Size)).ToArray() ?? [];
     public IPAddress ObservedAddress => observedAddress;
     public IPAddress? LocalAddress =>
         (this.tcp.Client.LocalEndPoint as IPEndPoint)?.Address;
@@ -142,7 +142,7 @@ public sealed class WpnPrimaryConnection : IDisposable
                     "The shared library changed during publication. Try publishing again.");
             // At most 10000 entries are published. Skipped counts both those beyond the cap and
             // any files the scan dropped, e.g. 10500 files with 10200 scanned gives (10000, 500).
-            var atested = entries.Take(10000).ToArray();
+            var published = entries.Take(10000).ToArray();
             // The existing upload manager is reused so its slots and active transfers carry over
             // to the new library.
             var uploads = secondaries.LocalLibrary?.Uploads
@@ -151,10 +151,10 @@ public sealed class WpnPrimaryConnection : IDisposable
             uploads.SetSlotLimit(slots);
             uploads.SetRateLimit(uploadRate);
             uploads.RestrictFiles(files);
-            uploads.SetFiles(atested);
+            uploads.SetFiles(published);
             secondaries.LocalLibrary = new(
-                identity.Name, (ushort)speed, atested, uploads);
-            return (atested.Length, files.Count - atested.Length);
+                identity.Name, (ushort)speed, published, uploads);
+            return (published.Length, files.Count - published.Length);
         }
     }
 
@@ -170,14 +170,14 @@ public sealed class WpnPrimaryConnection : IDisposable
             if (local is null) return;
             local.Uploads.RestrictFiles(files);
             // Paths compare case-insensitively. Entries without a LocalPath are always dropped.
-            var paths = files.Select(static @file => @file.Path)
+            var paths = files.Select(static file => file.Path)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // A new record replaces the old one rather than mutating it, so readers holding the
             // previous library see a consistent list.
             secondaries.LocalLibrary = local with
             {
                 Files = [.. local.Files.Where(
-                    @file => @file.LocalPath is { } path && paths.Contains(path))]
+                    file => file.LocalPath is { } path && paths.Contains(path))]
             };
         }
     }
@@ -218,7 +218,7 @@ public sealed class WpnPrimaryConnection : IDisposable
                 // as received.
                 var decrypted = result.Buffer.ToArray();
                 WpnUdpCipher.Decrypt(decrypted);
-                if (decrypted[4] != 74 || decrypted[5] != expected) continue;
+                if (decrypted[4] != WpnPrimaryPrivateMessage.Type || decrypted[5] != expected) continue;
                 return result.Buffer; }
             }, BinaryPrimitives.ReadUInt32LittleEndian(bytes),
                BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(4)),
@@ -281,7 +281,7 @@ public sealed class WpnPrimaryConnection : IDisposable
             }
             // Replies of type 71, or 74 with subtype 66 or 68, go to a running exchange. With none
             // running they fall through and are dropped by the next check.
-            if ((type == 71 || (type == 74 && decrypted[5] is 66 or 68))
+            if ((type == WpnPrimaryUdp.RoomReply || (type == WpnPrimaryPrivateMessage.Type && decrypted[5] is 66 or 68))
                 && Volatile.Read(ref udpReplies) is { } pending)
             {
                 // Deliver replies to the pending exchange.
@@ -289,7 +289,7 @@ public sealed class WpnPrimaryConnection : IDisposable
                 continue;
             }
             // Only type 74 with subtype 65 or 67 reaches the inbox.
-            if (type != 74 || decrypted[5] is not 65 and not 67) continue;
+            if (type != WpnPrimaryPrivateMessage.Type || decrypted[5] is not 65 and not 67) continue;
             var (reply, message) = inbox.Receive(
                 datagram.RemoteEndPoint, decrypted, Environment.TickCount64);
             if (message is not null) PrivateMessage?.Invoke(message);
@@ -322,7 +322,7 @@ public sealed class WpnPrimaryConnection : IDisposable
                     < TimeSpan.FromSeconds(2)
                 || request.UdpPort == 0) continue;
 
-            // record where the topic-74 run is coming from
+            // The requester's UDP endpoint: the request's origin and UDP port.
             var requester = new IPEndPoint(request.Origin, request.UdpPort);
             // Non-IPv4, private, loopback, link-local, shared and multicast sources are never
             // probed.
@@ -350,8 +350,7 @@ public sealed class WpnPrimaryConnection : IDisposable
                         async ValueTask<byte[]> SendReceive()
                         {
                             await replySocket.SendAsync(probe, deadline.Token);
-                            var response = await replySocket.ReceiveAsync(deadline.Token);
-                            return response.Buffer;
+                            return (await replySocket.ReceiveAsync(deadline.Token)).Buffer;
                         }
                     });
                 if (!verified) continue;

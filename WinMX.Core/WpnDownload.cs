@@ -31,11 +31,11 @@ internal static class WpnDownload
     {
         // A reply is accepted only if it echoes this identity, recipient and path exactly, then
         // ends in four IPv4 address bytes and a little-endian port.
-        if (!ReadString(ref payload, out var source) ||
-            !source.Equals(identity, StringComparison.Ordinal) ||
+        if (!ReadString(ref payload, out var requester) ||
+            !requester.Equals(identity, StringComparison.Ordinal) ||
+            !ReadString(ref payload, out var handle) ||
             !ReadString(ref payload, out var name) ||
-            !ReadString(ref payload, out var owner) ||
-            !WpnRecipient.TryParse(owner, name, out var match) ||
+            !WpnRecipient.TryParse(name, handle, out var match) ||
             match != file.Recipient ||
             !ReadString(ref payload, out var path) ||
             !path.Equals(file.Text, StringComparison.Ordinal) ||

@@ -15,8 +15,8 @@ internal static class WpnIncomingHandshake
         { deadline.CancelAfter(TimeSpan.FromSeconds(5)); block = await ReadClientBlockAsync(stream, deadline.Token); }
         var service = WinMxChatCipher.ReadBlockId(block) switch
         {
-            80 => Service.PrimaryPeer,
-            82 => Service.SecondaryLogin,
+            PeerCacheClient.PrimaryKeyId => Service.PrimaryPeer,
+            WpnChannelBrowser.SecondaryKeyId => Service.SecondaryLogin,
             87 => Service.HostedRoom,
             _ => throw new InvalidDataException("Unsupported incoming WinMX handshake."),
         };

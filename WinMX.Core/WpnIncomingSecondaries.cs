@@ -109,8 +109,7 @@ internal sealed class WpnIncomingSecondaries
                 {
                     case WpnChannelBrowser.LoginType when WpnChannelBrowser.ReadLogin(fields) is { } rename:
                         // A new login on the same link is a rename: the number is kept.
-                        var renamed = self with { Peer = new(id, Named(rename.BaseName, id), rename.Speed, rename.UploadPort) };
-                        connected[id] = self = renamed;
+                        connected[id] = self = self with { Peer = new(id, Named(rename.BaseName, id), rename.Speed, rename.UploadPort) };
                         await Send(NameFrame(id)).ConfigureAwait(false);
                         break;
                     case 4003:
@@ -244,12 +243,12 @@ internal sealed class WpnIncomingSecondaries
         // share the exact path. A target with no transfer port is accepted only if the downloader
         // can take a reverse callback (&& binds tighter than ||). Otherwise the downloader is
         // refused with 8140 (an empty reason), so it does not wait for an offer.
-        if (FindPeer(source.Name) is not { } target0 || target0 == downloader || target0.Address is null || !target0.Shares.ContainsKey(path) || target0.Peer.TransferPort == 0 && !CanReceiveCallback(downloader))
+        if (FindPeer(source.Name) is not { } uploader || uploader == downloader || uploader.Address is null || !uploader.Shares.ContainsKey(path) || uploader.Peer.TransferPort == 0 && !CanReceiveCallback(downloader))
         {
             await TrySendAsync(downloader, BuildRefusal(source, path));
             return;
         }
-        var key = (downloader.Peer.Id, target0.Peer.Id, path);
+        var key = (downloader.Peer.Id, uploader.Peer.Id, path);
         long now = Environment.TickCount64;
         lock (pendingDownloads)
         {
@@ -260,7 +259,7 @@ internal sealed class WpnIncomingSecondaries
             }
             // There are at most 256 pending downloads. TryAdd fails on a duplicate (downloader,
             // uploader, path) key, so a repeated request within its 15 s window is dropped.
-            if (pendingDownloads.Count >= 256 || !pendingDownloads.TryAdd(key, new(downloader, target0, source, now + 15_000)))
+            if (pendingDownloads.Count >= 256 || !pendingDownloads.TryAdd(key, new(downloader, uploader, source, now + 15_000)))
             {
                 return;
             }
@@ -268,7 +267,7 @@ internal sealed class WpnIncomingSecondaries
         byte[] request = Encoding.Latin1.GetBytes(FormattableString.Invariant($"{primary.Handle}\0{downloader.Peer.Name}\0{path}\0"));
         // If the request cannot be delivered, the slot is freed so a retry is not blocked as a
         // duplicate, and the downloader is refused.
-        if (!await TrySendAsync(target0, ChatPacket.Frame(8120, [.. request, .. flags])))
+        if (!await TrySendAsync(uploader, ChatPacket.Frame(8120, [.. request, .. flags])))
         {
             lock (pendingDownloads)
             {
@@ -305,7 +304,7 @@ internal sealed class WpnIncomingSecondaries
             }
         }
         // The source handle and name come from the pending entry, not from the confirming packet.
-        byte[] path0 = Encoding.Latin1.GetBytes(FormattableString.Invariant($"{downloader.Peer.Name}\0{pending.Source.Handle}\0{pending.Source.Name}\0{path}\0"));
+        byte[] callback = Encoding.Latin1.GetBytes(FormattableString.Invariant($"{downloader.Peer.Name}\0{pending.Source.Handle}\0{pending.Source.Name}\0{path}\0"));
         byte[] endpoint = new byte[6];
         // Only a 4-byte IPv4 address fits the 6-byte endpoint of address plus port. Any other
         // address sends nothing.
@@ -314,7 +313,7 @@ internal sealed class WpnIncomingSecondaries
             return;
         }
         BinaryPrimitives.WriteUInt16LittleEndian(endpoint.AsSpan(4), uploader.Peer.TransferPort);
-        await TrySendAsync(downloader, ChatPacket.Frame(8130, [.. path0, .. endpoint]));
+        await TrySendAsync(downloader, ChatPacket.Frame(8130, [.. callback, .. endpoint]));
     }
 
     private async Task ForwardReverseCallbackAsync(OnlinePeer downloader, WpnRecipient primary, WpnRecipient source, string path)

@@ -99,14 +99,14 @@ public sealed class WpnSession : IDisposable
                             SocketOptionLevel.Socket,
                             SocketOptionName.KeepAlive,
                             true);
-                        var (cipher, address) = await WpnChannelBrowser.LoginWithIdentityAsync(
+                        var (cipher, name) = await WpnChannelBrowser.LoginWithIdentityAsync(
                             client.GetStream(),
                             baseName,
                             speed,
                             attemptToken,
                             uploadPort).ConfigureAwait(false);
-                        var numeric = BinaryPrimitives.ReadUInt32LittleEndian(peer.TcpEndpoint.Address.GetAddressBytes());
-                        return new WpnSession(client, cipher, new WpnRecipient(address, numeric, peer.UdpPort))
+                        var primaryAddress = BinaryPrimitives.ReadUInt32LittleEndian(peer.TcpEndpoint.Address.GetAddressBytes());
+                        return new WpnSession(client, cipher, new WpnRecipient(name, primaryAddress, peer.UdpPort))
                             { LookupSpeed = (ushort)speed };
                     }
                     catch
@@ -276,7 +276,7 @@ public sealed class WpnSession : IDisposable
                 var (type, fields) = await WpnChannelBrowser.ReadFrameAsync(stream, cipher, token).ConfigureAwait(false);
                 // Channel rows are kept only while a channel request is running; rows outside one
                 // are dropped.
-                if (type is 9102 && Volatile.Read(ref collection) is { } target)
+                if (type is WpnChannelBrowser.ChannelRow && Volatile.Read(ref collection) is { } target)
                 {
                     if (WpnChannelBrowser.DecodeChannel(fields) is { } room)
                     {
@@ -308,7 +308,7 @@ public sealed class WpnSession : IDisposable
                 {
                     DeliveryNotice?.Invoke(delivery.Target, delivery.Message);
                 }
-                else if (type is 1120 && pendingRename is { } rename &&
+                else if (type is WpnChannelBrowser.NameAssigned && pendingRename is { } rename &&
                          fields.Length == 2)
                 {
                     // The primary's two-byte suffix completes the name; suffix 42 with base "Nick"
@@ -648,8 +648,8 @@ public sealed class WpnSession : IDisposable
         out WpnRecipient recipient)
     {
         recipient = null!;
-        return ReadString(ref fields, out var name) && ReadString(ref fields, out var handle) &&
-               WpnRecipient.TryParse(handle, name, out recipient!);
+        return ReadString(ref fields, out var handle) && ReadString(ref fields, out var name) &&
+               WpnRecipient.TryParse(name, handle, out recipient!);
     }
 
     internal static WpnLookup? DecodeLookup(ushort type, ReadOnlySpan<byte> fields)
@@ -662,7 +662,7 @@ public sealed class WpnSession : IDisposable
                 // bytes, then the null-terminated text; 13 bytes is the 12 fixed bytes plus a
                 // terminator.
                 if (fields.Length < 13) return null;
-                var profile = (ConnectionType)BinaryPrimitives.ReadUInt16LittleEndian(fields);
+                var speed = (ConnectionType)BinaryPrimitives.ReadUInt16LittleEndian(fields);
                 var online = TimeSpan.FromSeconds(
                     BinaryPrimitives.ReadUInt32LittleEndian(fields[2..]));
                 var shares = BinaryPrimitives.ReadUInt16LittleEndian(fields[6..]);
@@ -670,7 +670,7 @@ public sealed class WpnSession : IDisposable
                 fields = fields[12..];
                 if (!ReadString(ref fields, out var about)) return null;
                 return new WpnLookup(sender, type,
-                    $"Connection: {profile}{Environment.NewLine}Online: {online:g}{Environment.NewLine}Shared files: {shares}{Environment.NewLine}{about}");
+                    $"Connection: {speed}{Environment.NewLine}Online: {online:g}{Environment.NewLine}Shared files: {shares}{Environment.NewLine}{about}");
             case 7100:
                 // A file entry needs a non-empty name, then a 20-byte identifier and a u32 size,
                 // 24 bytes in all; trailing bytes are ignored.
@@ -704,7 +704,7 @@ public sealed class WpnSession : IDisposable
     }
 
     internal static byte[] BuildPrivate(WpnRecipient recipient, string text) =>
-        ChatPacket.Frame((ushort)5100,
+        ChatPacket.Frame(5100,
         [.. System.Text.Encoding.Latin1.GetBytes(recipient.Handle + "\0" + recipient.Name + "\0" + text + "\0")]);
 
     internal static WpnPrivateMessage? DecodePrivateMessage(ReadOnlySpan<byte> bytes)
@@ -713,11 +713,11 @@ public sealed class WpnSession : IDisposable
         // allows three empty null-terminated strings.
         if (bytes.Length < 15) return null;
         var fields = bytes[12..];
-        if (!ReadString(ref fields, out var senderName) ||
-            !ReadString(ref fields, out var receiverHandle) ||
+        if (!ReadString(ref fields, out var senderHandle) ||
+            !ReadString(ref fields, out var senderName) ||
             !ReadString(ref fields, out var text) ||
-            !WpnRecipient.TryParse(receiverHandle, senderName, out var sender)) return null;
-        return new(sender, text, bytes[..12].ToArray(), senderName);
+            !WpnRecipient.TryParse(senderName, senderHandle, out var sender)) return null;
+        return new(sender, text, bytes[..12].ToArray(), senderHandle);
     }
 
     /// <summary>
@@ -730,8 +730,8 @@ public sealed class WpnSession : IDisposable
 
     private static (WpnRecipient Target, string Message)? DecodeDelivery(ReadOnlySpan<byte> fields)
     {
-        if (!ReadString(ref fields, out var name) || !ReadString(ref fields, out var handle) ||
-            !WpnRecipient.TryParse(handle, name, out var target)) return null;
+        if (!ReadString(ref fields, out var handle) || !ReadString(ref fields, out var name) ||
+            !WpnRecipient.TryParse(name, handle, out var target)) return null;
         return ReadString(ref fields, out var message) ? (target, message) : null;
     }
 

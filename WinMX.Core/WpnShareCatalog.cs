@@ -12,12 +12,12 @@ internal static class WpnShareCatalog
     {
         var entries = new List<WpnShareEntry>();
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var names_by_folder = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var uploadFolderBySource = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in previous ?? [])
         {
             var published = entry.Folder[(entry.Folder.LastIndexOf('\\') + 1)..];
             names.Add(published);
-            if (entry.LocalPath is { } local) names_by_folder.TryAdd(Path.GetDirectoryName(local) ?? "", published);
+            if (entry.LocalPath is { } local) uploadFolderBySource.TryAdd(Path.GetDirectoryName(local) ?? "", published);
         }
         foreach (var file in files)
         {
@@ -38,7 +38,7 @@ internal static class WpnShareCatalog
                 var source = Path.GetDirectoryName(file.Path) ?? "";
                 // Each source directory maps to one upload folder; directories both named Music
                 // become Music and Music (2).
-                if (!names_by_folder.TryGetValue(source, out var uploadFolder))
+                if (!uploadFolderBySource.TryGetValue(source, out var uploadFolder))
                 {
                     uploadFolder = folder;
                     var suffix = 2;
@@ -48,7 +48,7 @@ internal static class WpnShareCatalog
                         suffix++;
                     }
 
-                    names_by_folder.Add(source, uploadFolder);
+                    uploadFolderBySource.Add(source, uploadFolder);
                 }
 
                 entries.Add(new WpnShareEntry("C:\\Shared files\\" + uploadFolder, name,

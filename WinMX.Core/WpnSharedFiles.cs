@@ -43,12 +43,12 @@ internal static class WpnSharedFiles
 
     internal static IEnumerable<byte[]> BuildFrames(IEnumerable<WpnShareEntry> entries)
     {
-        foreach (var folder_entries in entries.GroupBy(entry => entry.Folder, StringComparer.OrdinalIgnoreCase))
+        foreach (var folderEntries in entries.GroupBy(entry => entry.Folder, StringComparer.OrdinalIgnoreCase))
         {
-            var folderBytes = Encoding.Latin1.GetBytes(folder_entries.Key.TrimEnd('\\') + "\\\0");
+            var folderBytes = Encoding.Latin1.GetBytes(folderEntries.Key.TrimEnd('\\') + "\\\0");
             using var payload = new MemoryStream(BatchSize);
             payload.Write(folderBytes);
-            foreach (var entry in folder_entries)
+            foreach (var entry in folderEntries)
             {
                 var name = Encoding.Latin1.GetBytes(entry.Name + '\0');
                 // A full frame is sent and the next restarts with the folder header.
