@@ -189,7 +189,7 @@ public sealed partial class HostedRoom : IDisposable
     internal Action<string>? Diagnostic { get; set; }
     public (string Topic, string Welcome, int Capacity, string? Password) SettingsForSaving => (topic, welcome, (int)ParticipantLimit, entryPassword);
     public IReadOnlyDictionary<string, string> ChangedLogins => changedLogins;
-    public string AddressFor(IPAddress endpoint) => RoomAddress.ForEndpoint(name, new IPEndPoint(endpoint, Port));
+    public string AddressFor(IPAddress address) => RoomAddress.ForEndpoint(name, new IPEndPoint(address, Port));
     public WpnChannel Describe(string address) => new(address, ParticipantCount, ParticipantLimit, ListingTopic);
 
     private async Task AcceptAsync(TcpListener listener, CancellationToken token)
@@ -199,7 +199,7 @@ public sealed partial class HostedRoom : IDisposable
             while (!token.IsCancellationRequested)
             {
                 var client = await listener.AcceptTcpClientAsync(token);
-                // A full room closes the new socket at once, without waiting for a slot.
+                // With every connection slot taken, the new socket is closed at once, without waiting.
                 if (!slots.Wait(0)) { client.Dispose(); continue; }
                 _ = ServeAsync(client, token);
             }
@@ -221,7 +221,7 @@ public sealed partial class HostedRoom : IDisposable
             using var join = TryStartJoin(address);
             if (join is null) return;
             using var connection = CancellationTokenSource.CreateLinkedTokenSource(token, roomToken);
-            await AcceptClientBlockAsync(client.GetStream(), key, local, connection.Token, address, join);
+            await ServeGuestAsync(client.GetStream(), key, local, connection.Token, address, join);
         }
         finally { slots.Release(); }
     }
@@ -266,7 +266,7 @@ public sealed partial class HostedRoom : IDisposable
                 // Only the hosted-room service joins; other services complete without action.
                 await WpnIncomingHandshake.DispatchAsync(stream, (service, connection, key, cancellation) =>
                     service == WpnIncomingHandshake.Service.HostedRoom
-                        ? AcceptClientBlockAsync(connection, key, local, cancellation, address, pendingJoin)
+                        ? ServeGuestAsync(connection, key, local, cancellation, address, pendingJoin)
                         : Task.CompletedTask, token);
             }
             catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or InvalidDataException or ObjectDisposedException)
@@ -378,7 +378,7 @@ public sealed partial class HostedRoom : IDisposable
                 await SendWithDeadlineAsync(guest, 210, Text($"Room uptime: {roomUptime.Days}d {roomUptime.Hours}h {roomUptime.Minutes}m {roomUptime.Seconds}s. RMXS server uptime: {serverUptime.Days}d {serverUptime.Hours}h {serverUptime.Minutes}m {serverUptime.Seconds}s."), token);
                 break;
             case "/channelname":
-                await SendWithDeadlineAsync(guest, 210, Text(PublishedAddress is { } endpoint ? AddressFor(endpoint) : "The public room address is still being discovered."), token);
+                await SendWithDeadlineAsync(guest, 210, Text(PublishedAddress is { } published ? AddressFor(published) : "The public room address is still being discovered."), token);
                 break;
             case "/help" or "/commands":
                 await SendWithDeadlineAsync(guest, 210, Text($"Commands for {guest.Access}:"), token);
@@ -454,15 +454,15 @@ public sealed partial class HostedRoom : IDisposable
                     case "/redirectuser":
                     {
                         // Quoted form: the name ends at the first '" ' after the opening
-                        // quote. Example: "Bob 1" X gives end 6, target 8, name Bob 1.
+                        // quote. Example: "Bob 1" X gives end 6, addressStart 8, name Bob 1.
                         // Unquoted form: the name ends at the first space. An end of -1 or
                         // 0 is rejected.
                         var end = argument.StartsWith('"') ? argument.IndexOf("\" ", 1, StringComparison.Ordinal)
                             : argument.IndexOf(' ');
-                        var target = end + (argument.StartsWith('"') ? 2 : 1);
-                        if (end <= 0 || target >= argument.Length) { await Reply("Use /redirectuser \"username\" followed by the full WinMX room address."); break; }
+                        var addressStart = end + (argument.StartsWith('"') ? 2 : 1);
+                        if (end <= 0 || addressStart >= argument.Length) { await Reply("Use /redirectuser \"username\" followed by the full WinMX room address."); break; }
                         var username = argument[..end].TrimStart('"');
-                        var address = argument[target..].Trim();
+                        var address = argument[addressStart..].Trim();
                         Guest[] matches = [.. joined.Where(peer =>
                             ChatColours.PlainText(peer.Name).Equals(username, StringComparison.OrdinalIgnoreCase))];
                         // An exact plain-name match is tried first, then the screen name.
@@ -521,13 +521,13 @@ public sealed partial class HostedRoom : IDisposable
                     // Admin or above. Those are excluded along with anyone not below the caller.
                     case "/deop" or "/op" when FindGuest(argument) is { } peer && peer.AccountAccess < RoomAccess.Admin && peer.Access < guest.Access:
                         bool enabled = command == "/op";
-                        string screenName = ChatColours.PlainText(peer.Name);
-                        if (peer.Operator == enabled) await SendWithDeadlineAsync(guest, 210, Text(enabled ? screenName + " already has admin privileges." : screenName + " does not have admin privileges."), token);
+                        string plainName = ChatColours.PlainText(peer.Name);
+                        if (peer.Operator == enabled) await SendWithDeadlineAsync(guest, 210, Text(enabled ? plainName + " already has admin privileges." : plainName + " does not have admin privileges."), token);
                         else
                         {
                             peer.Operator = enabled;
                             await BroadcastAsync(0x74, [.. Identity(peer), .. User(peer, true)], token);
-                            await BroadcastAsync(210, Text(enabled ? screenName + " has been added to admin." : screenName + " has been removed from admin."), token);
+                            await BroadcastAsync(210, Text(enabled ? plainName + " has been added to admin." : plainName + " has been removed from admin."), token);
                         }
                         break;
                     // Reached when the guarded case above fails: no such guest, or the target may

@@ -15,7 +15,7 @@ public sealed class RoomSession
     /// <summary>
     /// Serialises encrypt-and-write, so encrypt order is wire order.
     /// </summary>
-    private readonly SemaphoreSlim writer = new(1, 1);
+    private readonly SemaphoreSlim writeGate = new(1, 1);
     private Stream? stream;
 
     /// <summary>
@@ -54,7 +54,7 @@ public sealed class RoomSession
                 {
                     await client.ConnectAsync(endpoint.Address, endpoint.Port, token);
                     var network = client.GetStream();
-                    await writer.WaitAsync(token);
+                    await writeGate.WaitAsync(token);
                     try
                     {
                         var greeting = new byte[1];
@@ -67,7 +67,7 @@ public sealed class RoomSession
                         keyed = true;
                         stream = network;
                     }
-                    finally { writer.Release(); }
+                    finally { writeGate.Release(); }
                     byte[] announcement = oneByte ? [(byte)capabilities] : [(byte)capabilities, (byte)(capabilities >> 8)];
                     await SendAsync(5101, announcement, token);
                     // Room, then speed, route, route port and file count (12 bytes), then the name.
@@ -128,7 +128,7 @@ public sealed class RoomSession
 
     private async Task SendAsync(ushort type, byte[] payload, CancellationToken token)
     {
-        await writer.WaitAsync(token);
+        await writeGate.WaitAsync(token);
         try
         {
             var target = stream ?? throw new InvalidOperationException("The room session is not connected.");
@@ -146,6 +146,6 @@ public sealed class RoomSession
                 throw;
             }
         }
-        finally { writer.Release(); }
+        finally { writeGate.Release(); }
     }
 }

@@ -66,7 +66,7 @@ public enum BotCompatibility
 }
 
 /// <summary>
-/// One user record, in the order of its wire fields. PrimaryAddress and PrimaryPort route to the
+/// One user record; on the wire: name, address, port, speed, files, rank. PrimaryAddress and PrimaryPort route to the
 /// user's peer-network primary; 0 means none. Name is the wire name and may carry colour codes.
 /// </summary>
 public sealed record Participant(string Name, uint PrimaryAddress = 0, ushort PrimaryPort = 0,

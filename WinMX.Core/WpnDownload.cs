@@ -270,26 +270,26 @@ internal static class WpnDownload
         {
             timeout.CancelAfter(TimeSpan.FromSeconds(30));
             uint start = (uint)output.Position;
-            uint limitOffset = size;
+            uint rangeEnd = size;
             if (resume)
             {
                 // Ranges hold at most 2040 bytes, sent as start and end little-endian uint32
                 // values that the source must echo. Example: start 4000 and size 5000 give 4000 to
                 // 5000. The ulong sum cannot wrap near 4 GiB.
-                limitOffset = (uint)Math.Min(size, start + 2040ul);
+                rangeEnd = (uint)Math.Min(size, start + 2040ul);
                 BinaryPrimitives.WriteUInt32LittleEndian(range, start);
-                BinaryPrimitives.WriteUInt32LittleEndian(range.AsSpan(4), limitOffset);
+                BinaryPrimitives.WriteUInt32LittleEndian(range.AsSpan(4), rangeEnd);
                 await stream.WriteAsync(range, timeout.Token);
                 await stream.ReadExactlyAsync(reply, timeout.Token);
                 if (!reply.AsSpan().SequenceEqual(range))
                     throw new InvalidDataException("The source returned a different byte range.");
             }
-            while (output.Position < limitOffset)
+            while (output.Position < rangeEnd)
             {
                 timeout.CancelAfter(TimeSpan.FromSeconds(30));
                 // Reads never pass the range end, so the next echo is not taken as file data.
                 int bytes = await stream.ReadAsync(buffer.AsMemory(0,
-                    (int)Math.Min(limitOffset - output.Position,
+                    (int)Math.Min(rangeEnd - output.Position,
                         limit?.ChunkSize(buffer.Length) ?? buffer.Length)),
                     timeout.Token);
                 if (bytes == 0)

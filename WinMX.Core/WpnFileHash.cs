@@ -36,7 +36,7 @@ public static class WpnFileHash
 
     private static void AddBlock(ReadOnlySpan<byte> block, Span<byte> hash)
     {
-        byte marker = 201; byte carry = 0;
+        byte marker = 201; byte chunkIndex = 0;
         // Chunks stop 16 bytes short of the end, so a full block's last 16 bytes never enter the
         // hash. Byte sums wrap modulo 256.
         for (int offset = 0; offset < block.Length - HashSize; offset += HashSize)
@@ -46,9 +46,9 @@ public static class WpnFileHash
             hash[0] ^= marker;
             for (int byteIndex = 1; byteIndex < HashSize; byteIndex++)
                 hash[byteIndex] ^= hash[byteIndex - 1];
-            byte rotated = (byte)(carry + hash[^1]);
+            byte rotated = (byte)(chunkIndex + hash[^1]);
             marker = (byte)(rotated << 1 | rotated >> 7);
-            carry++;
+            chunkIndex++;
         }
     }
 }

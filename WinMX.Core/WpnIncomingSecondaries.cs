@@ -232,10 +232,10 @@ internal sealed class WpnIncomingSecondaries
             if (host.Uploads.Confirm([.. metadata, .. flags]) is not null)
             {
                 byte[] callback = Encoding.Latin1.GetBytes(FormattableString.Invariant($"{downloader.Peer.Name}\0{source.Handle}\0{source.Name}\0{path}\0"));
-                byte[] target = new byte[6];
-                BinaryPrimitives.WriteUInt32LittleEndian(target, primary.PrimaryAddress);
-                BinaryPrimitives.WriteUInt16LittleEndian(target.AsSpan(4), host.Uploads.Port);
-                await TrySendAsync(downloader, ChatPacket.Frame(8130, [.. callback, .. target]));
+                byte[] endpoint = new byte[6];
+                BinaryPrimitives.WriteUInt32LittleEndian(endpoint, primary.PrimaryAddress);
+                BinaryPrimitives.WriteUInt16LittleEndian(endpoint.AsSpan(4), host.Uploads.Port);
+                await TrySendAsync(downloader, ChatPacket.Frame(8130, [.. callback, .. endpoint]));
             }
             return;
         }

@@ -196,9 +196,9 @@ public sealed class WpnPrimaryConnection : IDisposable
             // Only one UDP exchange runs at a time. The listener forwards replies to whichever
             // channel is current.
             var replies = StartUdpExchange();
-            var endpointBytes = new byte[4];
-            BinaryPrimitives.WriteUInt32LittleEndian(endpointBytes, recipient.PrimaryAddress);
-            var endpoint = new IPEndPoint(new IPAddress(endpointBytes),
+            var addressBytes = new byte[4];
+            BinaryPrimitives.WriteUInt32LittleEndian(addressBytes, recipient.PrimaryAddress);
+            var endpoint = new IPEndPoint(new IPAddress(addressBytes),
                 recipient.PrimaryPort);
             var stage = 0;
             var bytes = RandomNumberGenerator.GetBytes(8);
@@ -327,7 +327,7 @@ public sealed class WpnPrimaryConnection : IDisposable
             // Non-IPv4, private, loopback, link-local, shared and multicast sources are never
             // probed.
             if (!CanVerifyRequester(requester.Address)) continue;
-            // a record is suppressed for 30 seconds
+            // The same request is handled at most once every 30 seconds.
             if (!listingHistory.TryBegin(request, Environment.TickCount64)) continue;
             // The throttle restarts only for requests that passed every filter, so rejected ones
             // do not use up the window.
@@ -397,7 +397,6 @@ public sealed class WpnPrimaryConnection : IDisposable
         WpnIncomingHandshake.Service service, TcpClient client, byte[] key,
         CancellationToken token) => service switch
     {
-        // Retain the accepted TCP socket.
         WpnIncomingHandshake.Service.SecondaryLogin =>
             secondaries.ServeAsync(client.GetStream(), key, static (_, _, _, _) => ValueTask.CompletedTask, token,
                 GetListedRoomsForSecondary, FetchChannelsForSecondaryAsync,

@@ -13,8 +13,7 @@ internal static class WpnPrimaryHandshake
     internal static async Task<WinMxChatCipher> AcceptClientBlockAsync(Stream stream, byte[] block, CancellationToken token)
     {
         var cipher = new WinMxChatCipher();
-        var reply = cipher.CreateServerReply(block, (byte)(WinMxChatCipher.ReadBlockId(block) + 1));
-        await stream.WriteAsync(reply, token).ConfigureAwait(false);
+        await stream.WriteAsync(cipher.CreateServerReply(block, (byte)(WinMxChatCipher.ReadBlockId(block) + 1)), token).ConfigureAwait(false);
         return cipher;
     }
 }

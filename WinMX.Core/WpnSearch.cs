@@ -35,7 +35,7 @@ public static class WpnSearch
         return ChatPacket.Frame(6001, payload);
     }
 
-    /// <summary>Reads a 6000 request; the query is null when the payload is malformed.</summary>
+    /// <summary>Reads a 6000 request; null when the payload is malformed or the query is blank.</summary>
     internal static (uint Id, WpnSearchMode Mode, string Query)? ReadRequest(ReadOnlySpan<byte> payload)
     {
         if (payload.Length < 6 || payload[^1] != 0) return null;
@@ -96,11 +96,11 @@ public sealed class WpnSearchActivity
         lock (sent) sent.Enqueue(Environment.TickCount64);
     }
 
-    public int Count(long nowTickCount64)
+    public int Count(long now)
     {
         lock (sent)
         {
-            while (sent.Count > 0 && nowTickCount64 - sent.Peek() >= 60_000) sent.Dequeue();
+            while (sent.Count > 0 && now - sent.Peek() >= 60_000) sent.Dequeue();
             return sent.Count;
         }
     }

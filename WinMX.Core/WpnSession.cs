@@ -677,8 +677,8 @@ public sealed class WpnSession : IDisposable
                 if (!ReadString(ref fields, out var filename) || filename.Length == 0 ||
                     fields.Length < 24) return null;
                 // The identifier becomes 40 hex characters.
-                var bytes = BinaryPrimitives.ReadUInt32LittleEndian(fields[20..]);
-                return new WpnLookup(sender, type, filename, bytes,
+                var size = BinaryPrimitives.ReadUInt32LittleEndian(fields[20..]);
+                return new WpnLookup(sender, type, filename, size,
                     Convert.ToHexString(fields[..20]));
             case 5003:
             case 7110:

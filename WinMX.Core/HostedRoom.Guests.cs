@@ -33,7 +33,7 @@ public sealed partial class HostedRoom : IDisposable
     public string LocalJoinAddress { get; }
     public string Name { get => name; }
 
-    /// <summary>Enable a public WinMX room, optionally advertising through this LAN.</summary>
+    /// <summary>Advertises this room on the local networks while visible() returns true.</summary>
     public void ListOnLan(Func<IPAddress?>? publicAddress,
         Func<bool> visible)
     {
@@ -45,7 +45,7 @@ public sealed partial class HostedRoom : IDisposable
             ? Describe(AddressFor(IPAddress.Loopback)) : null, publicAddress);
     }
 
-    internal partial Task AcceptClientBlockAsync(Stream stream,
+    internal partial Task ServeGuestAsync(Stream stream,
         byte[] key, bool local, CancellationToken token, IPAddress? address = null, IDisposable? pendingJoin = null);
 
     /// <summary>
@@ -54,7 +54,7 @@ public sealed partial class HostedRoom : IDisposable
     /// 102. A room password holds the guest outside the room until it logs in; then it gets the
     /// roster, topic, banner and welcome, and its frames are served until it leaves.
     /// </summary>
-    internal async partial Task AcceptClientBlockAsync(Stream stream,
+    internal async partial Task ServeGuestAsync(Stream stream,
         byte[] key, bool local, CancellationToken token, IPAddress? address, IDisposable? pendingJoin)
     {
         var cipher = new WinMxChatCipher();
