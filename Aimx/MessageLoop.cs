@@ -6,11 +6,11 @@ namespace Aimx;
 internal delegate Task SayAsync(string text, bool welcomeArt = false);
 internal static partial class Program
 {
-    private const RegexOptions Words = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
+    private const RegexOptions MatchOptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
     internal static bool IsJokeRequest(string text, bool inConversation) =>
-        !Regex.IsMatch(text, @"\b(?:don'?t|do not|didn'?t|did not)\s+(?:get|like|understand)\b", Words)
-        && (Regex.IsMatch(text, @"\bjokes?\b", Words) && Regex.IsMatch(text, @"\b(?:tell|want|any|another|got|give|share|know|more|funny|some|need)\b", Words)
-            || inConversation && Regex.IsMatch(text, @"\b(?:more|another(?: one)?|again|better ones?|any better|told me that(?: one)?|heard (?:that|this)(?: one)?)\b", Words));
+        !Regex.IsMatch(text, @"\b(?:don'?t|do not|didn'?t|did not)\s+(?:get|like|understand)\b", MatchOptions)
+        && (Regex.IsMatch(text, @"\bjokes?\b", MatchOptions) && Regex.IsMatch(text, @"\b(?:tell|want|any|another|got|give|share|know|more|funny|some|need)\b", MatchOptions)
+            || inConversation && Regex.IsMatch(text, @"\b(?:more|another(?: one)?|again|better ones?|any better|told me that(?: one)?|heard (?:that|this)(?: one)?)\b", MatchOptions));
     /// <summary>
     /// Reads the room until the token ends. Commands are upper case or start with '!'; lines
     /// starting with the bot's name in upper case are questions. A user who got an answer is
@@ -116,16 +116,16 @@ internal static partial class Program
             }
             if (IsCreatorQuestion(q)) return CreatorReply;
             if (IsIdentityQuestion(q)) return $"I'm {self}, a WinMX room bot. I answer questions, share guides and run games. " + CreatorReply;
-            if (Regex.IsMatch(q, @"\b(?:what|which)\s+(?:code|(?:programming\s+)?language)\b|\bwhat are you (?:written|built|coded|programmed) in\b", Words))
+            if (Regex.IsMatch(q, @"\b(?:what|which)\s+(?:code|(?:programming\s+)?language)\b|\bwhat are you (?:written|built|coded|programmed) in\b", MatchOptions))
                 return "I am written in C# (C sharp). The sharp part is mostly the jokes.";
-            if (Regex.IsMatch(q, @"\bmx\s*pie\b", Words))
+            if (Regex.IsMatch(q, @"\bmx\s*pie\b", MatchOptions))
                 return "MXPie is a WinMX community support team. It helped users reconnect after the original servers closed and backed the WinMX Community Patch alongside WinMX World.";
-            if (Regex.IsMatch(q, @"\b(?:win\s*mx|winamax)", Words) && Regex.IsMatch(q, @"\b(?:doesn'?t|does not|won'?t|can'?t|cannot|isn'?t)\s+(?:\w+\s+)?(?:work|connect|start|load|run)|\bnot working\b|\bbroken\b", Words))
+            if (Regex.IsMatch(q, @"\b(?:win\s*mx|winamax)", MatchOptions) && Regex.IsMatch(q, @"\b(?:doesn'?t|does not|won'?t|can'?t|cannot|isn'?t)\s+(?:\w+\s+)?(?:work|connect|start|load|run)|\bnot working\b|\bbroken\b", MatchOptions))
                 return "Which WinMX client and operating system are you using? Does it fail to connect, or are rooms, searches or transfers the problem? Tell me what status or error you see.";
             if (IsJokeRequest(q, inJoke)) return games.NextJoke();
             if (IsFileSearchRequest(q)) return "Use Search in WinMX to find shared files. Use Browse to see files shared by a room member.";
             if (s.InternetSearch && WebLookup.IsVersionQuestion(q)) return await WebLookup.VersionAsync(web, token);
-            if (s.InternetSearch && Regex.Match(q, @"^(?:search|look up)\s+(?:for\s+)?(?<q>.+)$", Words) is { Success: true } search)
+            if (s.InternetSearch && Regex.Match(q, @"^(?:search|look up)\s+(?:for\s+)?(?<q>.+)$", MatchOptions) is { Success: true } search)
             {
                 // The search key comes from the environment, like the bot's login key.
                 var googleKey = Environment.GetEnvironmentVariable("AIMX_GOOGLE_KEY");
@@ -136,7 +136,7 @@ internal static partial class Program
             }
             // Conversations are kept for 30 minutes, with the last two exchanges passed on.
             var turns = history.TryGetValue(user, out var kept) && now - kept.Seen < TimeSpan.FromMinutes(30) ? kept.Turns : [];
-            var guide = s.Guides.FirstOrDefault(guide => guide.Keywords.Any(word => Regex.IsMatch(q, @"\b" + Regex.Escape(word) + @"\b", Words)));
+            var guide = s.Guides.FirstOrDefault(guide => guide.Keywords.Any(word => Regex.IsMatch(q, @"\b" + Regex.Escape(word) + @"\b", MatchOptions)));
             string answer;
             if (!string.IsNullOrWhiteSpace(s.AiModel)) answer = await ModelAnswerAsync(model, s.AiModel!, q, turns, guide, token);
             else if (answerWithAi != null) answer = await answerWithAi(q, turns, guide, token);

@@ -308,14 +308,14 @@ static class SelfTest
                 }
 
                 var version = await frame();
-                var name = await frame();
+                var join = await frame();
                 // The login name begins 13 bytes after the first null in the payload. Trailing
                 // nulls are trimmed before the name is compared.
-                string sender = Encoding.Latin1.GetString(name.payload[(Array.IndexOf(name.payload, (byte)0) + 13)..]).TrimEnd('\0');
-                if (sender != ChatColours.PlainText(sender) || ChatUsername.ScreenName(sender) != "AIMX")
+                string loginName = Encoding.Latin1.GetString(join.payload[(Array.IndexOf(join.payload, (byte)0) + 13)..]).TrimEnd('\0');
+                if (loginName != ChatColours.PlainText(loginName) || ChatUsername.ScreenName(loginName) != "AIMX")
                     throw new InvalidDataException("Legacy room was sent a coloured login name.");
                 // Reproduce old WinMX/RWMX servers that close silently after the leading sizing flag.
-                if (version.type != 5101 || version.length != (attempt == 0 ? 2 : 1) || name.type != 100)
+                if (version.type != 5101 || version.length != (attempt == 0 ? 2 : 1) || join.type != 100)
                     throw new InvalidDataException("Legacy retry did not switch to the one-byte join announcement.");
                 // Prove that an admitted legacy connection gets a user roster as well as the topic.
                 if (attempt == 0) continue;

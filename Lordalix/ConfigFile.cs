@@ -109,7 +109,7 @@ internal static class ConfigFile
         if (value.Any(char.IsControl) || Note.Replace(value, "").Trim() != value)
             throw new FormatException($"{label} cannot be saved: it holds a line break, a note marker or outer spaces.");
         var lines = text.Split('\n').ToList();
-        string newline = text.Contains("\r\n") ? "\r" : "";
+        string carriageReturn = text.Contains("\r\n") ? "\r" : "";
         int last = -1;
         string current = "";
         for (int index = 0; index < lines.Count; index++)
@@ -126,7 +126,7 @@ internal static class ConfigFile
             return string.Join('\n', lines);
         }
         if (last < 0) throw new FormatException($"[{section}] is missing from the settings file.");
-        lines.Insert(last + 1, $"{label} = {value}" + newline);
+        lines.Insert(last + 1, $"{label} = {value}" + carriageReturn);
         return string.Join('\n', lines);
     }
 

@@ -172,8 +172,8 @@ internal sealed class BotWindow : Form {
 	}
 	private static Settings LoadSettings() {
 		string standard = Path.Combine(AppContext.BaseDirectory, "aimx.json");
-		// A file named aimx.json beside the executable takes precedence over the one in the
-		// configuration folder.
+		// A file named aimx.json beside the executable takes precedence over Advanced Settings.json
+		// in the configuration folder.
 		if (!File.Exists(standard)) standard = Path.Combine(RoomFiles.DirectoryPath, "Advanced Settings.json");
 		return RoomFiles.Load(standard);
 	}
@@ -234,18 +234,18 @@ internal sealed class BotWindow : Form {
 				// address.
 				profiles.Insert(0, configured);
 			}
-			Dictionary<string, Settings> loadedRooms = profiles.DistinctBy(room => room.Room, StringComparer.OrdinalIgnoreCase).ToDictionary(room => room.Room, StringComparer.OrdinalIgnoreCase);
+			Dictionary<string, Settings> loadedRooms = profiles.DistinctBy(profile => profile.Room, StringComparer.OrdinalIgnoreCase).ToDictionary(profile => profile.Room, StringComparer.OrdinalIgnoreCase);
 			Volatile.Write(ref activeSettings, loadedRooms);
-			await Task.WhenAll(loadedRooms.Values.Select(room => Task.Run(async () => {
-				Action<string> post = message => PostStatus(room.Room + ": " + languages.Text(message));
+			await Task.WhenAll(loadedRooms.Values.Select(profile => Task.Run(async () => {
+				Action<string> post = message => PostStatus(profile.Room + ": " + languages.Text(message));
 				// Falls back to the settings the task started with when its room is absent,
 				// including after the finally block resets the dictionary to empty.
-				Func<Settings> current = () => Volatile.Read(ref activeSettings).GetValueOrDefault(room.Room, room);
+				Func<Settings> current = () => Volatile.Read(ref activeSettings).GetValueOrDefault(profile.Room, profile);
 				try {
-					await Program.RunAsync(room, post, cancellation.Token, password: typedPassword, currentSettings: current, answerWithAi: BundledModel.Available ? BundledModel.AnswerAsync : null, interfaceText: languages.Text);
+					await Program.RunAsync(profile, post, cancellation.Token, password: typedPassword, currentSettings: current, answerWithAi: BundledModel.Available ? BundledModel.AnswerAsync : null, interfaceText: languages.Text);
 				}
 				catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
-				catch (Exception exception) { PostLog(room.Room + ": " + exception.Message); }
+				catch (Exception exception) { PostLog(profile.Room + ": " + exception.Message); }
 			}, cancellation.Token)));
 			UpdateStatus(cancellation.IsCancellationRequested ? "Stopped. Enter another room address to join." : "Room disconnected.");
 			if (cancellation.IsCancellationRequested && !IsDisposed) {

@@ -24,13 +24,13 @@ internal static class DesktopProgram {
             // Each run downloads into a new folder, so files from earlier runs cannot make it
             // pass.
             var testDirectory = Path.Combine(outputDirectory, Guid.NewGuid().ToString("N"));
-            var downloads = new Languages(testDirectory);
-            downloads.RefreshCatalogAsync().GetAwaiter().GetResult();
+            var languages = new Languages(testDirectory);
+            languages.RefreshCatalogAsync().GetAwaiter().GetResult();
             // Fewer than 20 catalog entries counts as a failed download.
-            if (downloads.Choices.Count < 20) throw new InvalidDataException("Incomplete online language catalog.");
+            if (languages.Choices.Count < 20) throw new InvalidDataException("Incomplete online language catalog.");
             // English comes last, so the saved selection ends up back on English.
             foreach (var (id, expected) in new[] { ("nl-NL", "Taal"), ("de-CH", "Sprache"), ("es-ES", "Idioma"), ("ja-JP", "言語"), ("en", "Language") }) {
-                downloads.SelectAsync(id).GetAwaiter().GetResult();
+                languages.SelectAsync(id).GetAwaiter().GetResult();
                 // A fresh instance reads the selection saved on disk rather than the in-memory
                 // choice.
                 using var window = new BotWindow(new Languages(testDirectory));
